@@ -1,4 +1,3 @@
-using lorvenor.fenvavo.data.access.Entities.Id;
 
 namespace lorvenor.fenvavo.data.access
 {

@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using lorvenor.fenvavo.data.access.Constants;
 using lorvenor.fenvavo.data.access.Db;
-using lorvenor.fenvavo.data.access.Entities.Definition;
-using lorvenor.fenvavo.data.access.Entities.Id;
-using lorvenor.fenvavo.data.access.Entities.Supporting;
 
 namespace  lorvenor.fenvavo.data.access
 {

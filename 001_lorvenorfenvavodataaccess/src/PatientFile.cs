@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
-using lorvenor.fenvavo.data.access.Entities.Id;
 
 namespace lorvenor.fenvavo.data.access
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
-using lorvenor.fenvavo.data.access.Entities.Id;
 using lorvenor.fenvavo.data.access.Helpers;
 
 

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Http;
 using lorvenor.fenvavo.data.access;
 using lorvenor.fenvavo.data.access.APIModels;
+using lorvenor.fenvavo.data.access.Constants;
 using lorvenor.fenvavo.data.access.Db;
 using lorvenor.fenvavo.data.access.Helpers;
 using lorvenor.fenvavo.data.access.Providers;
