@@ -7,7 +7,6 @@
  * charindex(needle, haystack[, start]), reverse, leftstr, rightstr (counting UTF-8 characters). */
 #include <sqlite3.h>
 #include <string.h>
-#include <stdlib.h>
 
 #define API __attribute__((visibility("default")))
 
@@ -108,8 +107,7 @@ API int sqlite3_create_function_interop(sqlite3 *db, const char *name, int nArg,
 API int sqlite3_prepare_interop(sqlite3 *db, const char *sql, int nbytes, sqlite3_stmt **pstmt, const char **ptail, int *plen)
 {
     int rc = sqlite3_prepare_v2(db, sql, nbytes, pstmt, ptail);
-    *plen = *ptail ? (int)(nbytes >= 0 ? nbytes - (*ptail - sql) : (int)strlen(*ptail)) : 0;
-    if (*plen < 0) *plen = 0;
+    *plen = *ptail ? (int)strlen(*ptail) : 0;
     return rc;
 }
 API int sqlite3_finalize_interop(sqlite3_stmt *s) { return sqlite3_finalize(s); }
@@ -157,4 +155,4 @@ API int sqlite3_cursor_rowid_interop(sqlite3_stmt *s, int cursor, sqlite3_int64 
 API const char *sqlite3_context_collseq_interop(sqlite3_context *c, int *type, int *enc, int *len)
 { (void)c; *type = *enc = *len = 0; return 0; }
 API int sqlite3_context_collcompare_interop(sqlite3_context *c, const void *p1, int l1, const void *p2, int l2)
-{ (void)c; (void)p1; (void)l1; (void)p2; (void)l2; return 2; }
+{ (void)c; (void)p1; (void)l1; (void)p2; (void)l2; return 0; }
