@@ -1153,7 +1153,7 @@ namespace lorvenor.fenvavo.data.access
                 {
                     if (replaceType == FileReplaceType.ReplaceAll)
                     {
-                        var imageInDb = GetPatientImageByFullPathImpl(db, true, file);
+                        var imageInDb = GetPatientImageByFullPathImpl(db, true, destFileName);
                         if (imageInDb != null)
                         {
                             db.PatientImages.Remove(imageInDb);
@@ -1177,6 +1177,8 @@ namespace lorvenor.fenvavo.data.access
                             destThumbnailName = FileService.GetTImagePathFromImagePath(destFileName);
                             i++;
                         }
+
+                        destFileRelatedPath = Path.Combine(Path.GetDirectoryName(destFileRelatedPath), string.Format("{0}_{1}", i - 1, filename));
 
                         File.Copy(file, destFileName);
                         File.Copy(sourceThumbnailFullPath, destThumbnailName);
@@ -1234,6 +1236,8 @@ namespace lorvenor.fenvavo.data.access
                         destThumbnailName = string.Format(@"{0}\{1}_{2}{3}", dir, i, Path.GetFileNameWithoutExtension(filename), ".timg");
                         i++;
                     }
+
+                    destFileRelatedPath = Path.Combine(Path.GetDirectoryName(destFileRelatedPath), string.Format("{0}_{1}", i - 1, filename));
                 }
             }
 

@@ -603,6 +603,21 @@ namespace lorvenor.fenvavo.ui
         }
         #endregion
 
+        /// <summary>
+        /// AuthorizationWindow closes as soon as the sign-in succeeds and stores the doctor on a
+        /// worker, whose completion hides its loading window. This keeps the dispatcher running
+        /// until that has happened, so the completion can run, and then returns the stored doctor.
+        /// </summary>
+        public static DoctorInfo WaitForStoredDoctor()
+        {
+            while (Application.Current.Windows.OfType<LoadingWindow>().Any(window => window.IsVisible))
+            {
+                Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
+                Thread.Sleep(50);
+            }
+            return FenvavoService.GetDoctorInfo();
+        }
+
         public static void SetCulture(string culture)
         {
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(culture);
@@ -780,7 +795,7 @@ namespace lorvenor.fenvavo.ui
             scrollViewer.ScrollChanged += imageScrollChanged;
         }
 
-        private static void BindImages(ScrollViewer mainScroll)
+        public static void BindImages(ScrollViewer mainScroll)
         {
             bool hasAnyVisibleImages = false;
             // Thumbnails are loaded lazily, only for items that intersect the scroll viewport.

@@ -1,12 +1,15 @@
 #!/usr/bin/env bash
 # Part of the stand-in for the native SQLite.Interop.dll (see sqlite_interop.c).
-# Usage: make_dllmap.sh <System.Data.SQLite.dll> <output dir> [native library file name]
+# Usage: make_dllmap.sh <System.Data.SQLite.dll> <output dir> [native library, default ./libSQLite.Interop.so]
 # Reads the P/Invoke entry points (scrambled names such as SIdca7c218fe9393fb) of the managed
 # System.Data.SQLite.dll with monodis and writes <output dir>/System.Data.SQLite.dll.config: a Mono dllmap
 # sending SQLite.Interop.dll to the shim, with one dllentry per entry point naming the real function
 # (the shim's *_interop export, or the libsqlite3 function reached through the shim's dependency).
+# "./name": Mono looks first beside the assembly, then dlopen()s it relative to the current directory; the
+# second matters under xunit, which shadow-copies System.Data.SQLite.dll (and its .config) but not the .so.
 set -euo pipefail
-dll=$1; out=$2; lib=${3:-libSQLite.Interop.so}
+dll=$1; out=$2; lib=${3:-./libSQLite.Interop.so}
+command -v monodis >/dev/null || { echo "make_dllmap.sh: monodis not found (it comes with mono-complete / mono-utils)" >&2; exit 1; }
 mkdir -p "$out"
 monodis "$dll" | awk -v lib="$lib" '
 /pinvokeimpl \("SQLite.Interop.dll" as "/ {

@@ -41,7 +41,8 @@ static void fn_reverse(sqlite3_context *c, int argc, sqlite3_value **v)
 {
     const unsigned char *z; int len, i, j, k; char *r; (void)argc;
     if (sqlite3_value_type(v[0]) == SQLITE_NULL) { sqlite3_result_null(c); return; }
-    z = sqlite3_value_text(v[0]); len = (int)strlen((const char *)z);
+    if (!(z = sqlite3_value_text(v[0]))) { sqlite3_result_null(c); return; }
+    len = (int)strlen((const char *)z);
     if (!(r = sqlite3_malloc(len + 1))) { sqlite3_result_error_nomem(c); return; }
     for (i = 0; i < len; i = j) { j = u8next(z, i); for (k = i; k < j; k++) r[len - j + (k - i)] = z[k]; }
     r[len] = 0;
@@ -52,7 +53,8 @@ static void fn_leftright(sqlite3_context *c, int argc, sqlite3_value **v)
 {
     const unsigned char *z; int n, len, from; (void)argc;
     if (sqlite3_value_type(v[0]) == SQLITE_NULL || sqlite3_value_type(v[1]) == SQLITE_NULL) { sqlite3_result_null(c); return; }
-    z = sqlite3_value_text(v[0]); n = sqlite3_value_int(v[1]); if (n < 0) n = 0;
+    if (!(z = sqlite3_value_text(v[0]))) { sqlite3_result_null(c); return; }
+    n = sqlite3_value_int(v[1]); if (n < 0) n = 0;
     len = (int)strlen((const char *)z);
     if (sqlite3_user_data(c)) { from = u8chars(z) - n; from = u8skip(z, from < 0 ? 0 : from); sqlite3_result_text(c, (const char *)z + from, len - from, SQLITE_TRANSIENT); }
     else sqlite3_result_text(c, (const char *)z, u8skip(z, n), SQLITE_TRANSIENT);

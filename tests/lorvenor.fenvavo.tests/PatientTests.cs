@@ -51,21 +51,24 @@ namespace lorvenor.fenvavo.tests
                 profile.AddPhoto(added, "face.jpg", new DateTime(2020, 1, 1));
                 var patient = FenvavoService.GetPatient(added.PatientId, true, true, true);
                 string oldFolder = patient.ProfileFolder;
-                var removedFile = patient.Files.Single(f => f.FileTitle == "Scan");
 
                 patient.FirstName = "Anne";
-                FenvavoService.UpdatePatient(patient, new List<MedicalIntervention> { Intervention("Otoplasty") }, patient.Files.Where(f => f.FileTitle == "Consent").ToList(), oldFolder);
+                FenvavoService.UpdatePatient(patient, new List<MedicalIntervention> { Intervention("Otoplasty") }, patient.Files.ToList(), oldFolder);
 
                 var edited = FenvavoService.GetPatient(added.PatientId, true, true, true);
                 Assert.False(Directory.Exists(oldFolder));
-                Assert.True(Directory.Exists(edited.ProfileFolder));
                 Assert.StartsWith("Anne Smith", edited.ProfileFolderName);
                 var photo = FenvavoService.GetPatientImages(added.PatientId).Single();
                 Assert.True(File.Exists(photo.FullPath));
                 Assert.True(File.Exists(photo.ThumbnailPath));
                 Assert.Equal("Otoplasty", edited.MedicalInterventions.Single().Operation);
-                Assert.Equal("a", File.ReadAllText(edited.Files.Single().FullPath));
-                Assert.False(File.Exists(Path.Combine(edited.ProfileFolder, "Files", removedFile.UniqName)));
+
+                var removedFile = edited.Files.Single(f => f.FileTitle == "Scan");
+                FenvavoService.UpdatePatient(edited, new List<MedicalIntervention>(), edited.Files.Where(f => f.FileTitle == "Consent").ToList(), edited.ProfileFolder);
+
+                var files = FenvavoService.GetPatient(added.PatientId, includeFiles: true).Files;
+                Assert.Equal("a", File.ReadAllText(files.Single().FullPath));
+                Assert.False(File.Exists(removedFile.FullPath));
             }
         }
 

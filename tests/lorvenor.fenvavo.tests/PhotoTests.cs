@@ -95,7 +95,7 @@ namespace lorvenor.fenvavo.tests
                 }
 
                 var photos = FenvavoService.GetPatientImages(patient.PatientId).ToList();
-                Assert.Equal(new[] { "1_clash.jpg", "clash.jpg" }, photos.Select(p => p.FileName).OrderBy(n => n));
+                Assert.Equal(new[] { "1_clash.jpg", "clash.jpg" }, photos.Select(p => Path.GetFileName(p.FullPath)).OrderBy(n => n));
                 Assert.DoesNotContain(photos, p => p.PatientImageId == existing.PatientImageId);
                 Assert.All(photos, p => Assert.True(File.Exists(p.FullPath)));
                 Assert.All(photos, p => Assert.Equal(" moved", p.Comment));

@@ -33,6 +33,7 @@ namespace lorvenor.fenvavo.data.access.Db
             modelBuilder.Entity<PatientHistory>().HasKey(history => history.PatientId);
             modelBuilder.Entity<Patient>().HasOptional(patient => patient.History).WithRequired();
             modelBuilder.Entity<Patient>().HasMany(patient => patient.MedicalInterventions).WithOptional().HasForeignKey(intervention => intervention.PatientId);
+            modelBuilder.Entity<PatientImage>().HasMany(image => image.Tags).WithMany(tag => tag.Images).Map(map => map.ToTable("PatientImageTags").MapLeftKey("PatientImage_PatientImageId").MapRightKey("Tag_TagId"));
             modelBuilder.Entity<UserSettings>().HasKey(settings => settings.UserSettingId);
         }
     }

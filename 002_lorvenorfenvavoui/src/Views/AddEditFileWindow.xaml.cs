@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.IO;
-using lorvenor.fenvavo.ui.ViewModels;
 using lorvenor.fenvavo.ui.Properties;
 using lorvenor.fenvavo.data.access;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using lorvenor.fenvavo.ui.ViewModels;
 using lorvenor.fenvavo.ui.Properties;
 using lorvenor.fenvavo.data.access;
 
@@ -81,6 +80,11 @@ namespace lorvenor.fenvavo.ui.Views
             this.MedicalIntervention.Date = this.Date;
             this.MedicalIntervention.Recomendation = this.Recomentadion;
             this.MedicalIntervention.Operation = this.Operation;
+        }
+
+        private void buttonCancel_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = false;
         }
     }
 }

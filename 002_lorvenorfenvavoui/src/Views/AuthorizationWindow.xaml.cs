@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using lorvenor.fenvavo.data.access;
-using ImageProcessor.Imaging.Formats;
-using ImageProcessor;
 
 
 namespace lorvenor.fenvavo.ui.Views

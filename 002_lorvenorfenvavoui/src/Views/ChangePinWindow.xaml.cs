@@ -23,6 +23,9 @@ namespace lorvenor.fenvavo.ui.Views
             InitializeComponent();
 
             this.Loaded += ChangePinWindow_Loaded;
+            currentPassword.PasswordChanged += passwordBoxPin_PasswordChanged;
+            passwordBoxPin.PasswordChanged += passwordBoxPin_PasswordChanged;
+            passwordBoxPin2.PasswordChanged += passwordBoxPin_PasswordChanged;
         }
 
         /// <summary>
@@ -36,6 +39,12 @@ namespace lorvenor.fenvavo.ui.Views
                 currentPIN.Visibility = Visibility.Collapsed;
                 this.Title = Properties.Resources.SetPin;
             }
+            passwordBoxPin.SetFocus();
+        }
+
+        private void passwordBoxPin_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            textBlockMessage.Visibility = System.Windows.Visibility.Hidden;
         }
 
         private void buttonOK_Click(object sender, RoutedEventArgs e)
@@ -50,13 +59,19 @@ namespace lorvenor.fenvavo.ui.Views
             // The entered current PIN must equal the decrypted stored PIN exactly.
             if (IsResetPIN && StringCipher.Decrypt(FenvavoService.GetDoctorInfo().Pin, "PIN_CIPHER_PASSPHRASE") != currentPassword.Password)
             {
-                UIHelper.ShowMessage(Properties.Resources.Error, Properties.Resources.IncorrectPIN, true, false);
+                GoToPinMatchError();
                 return;
             }
 
             if (passwordBoxPin.Password != passwordBoxPin2.Password)
             {
-                UIHelper.ShowMessage(Properties.Resources.Error, Properties.Resources.PinNotMach, true, false);
+                GoToPinVerificationWarning();
+                return;
+            }
+
+            if (!CheckPin(passwordBoxPin.Password))
+            {
+                GoToPinLengthWarning();
                 return;
             }
 
@@ -66,6 +81,29 @@ namespace lorvenor.fenvavo.ui.Views
 
             DialogResult = true;
             this.Close();
+        }
+
+        private bool CheckPin(string pin)
+        {
+            return pin.Length >= 4 && pin.Length <= 6;
+        }
+
+        private void GoToPinVerificationWarning()
+        {
+            this.textBlockMessage.Text = Properties.Resources.TextWarningPINs;
+            this.textBlockMessage.Visibility = Visibility.Visible;
+        }
+
+        private void GoToPinLengthWarning()
+        {
+            this.textBlockMessage.Text = Properties.Resources.TextWarningPINLength;
+            this.textBlockMessage.Visibility = Visibility.Visible;
+        }
+
+        private void GoToPinMatchError()
+        {
+            this.textBlockMessage.Text = Properties.Resources.ErrorIncorrectOldPin;
+            this.textBlockMessage.Visibility = Visibility.Visible;
         }
     }
 }

@@ -38,7 +38,7 @@ namespace lorvenor.fenvavo.ui.Views
             var dialogResult = authorizationWindow.ShowDialog();
             if (dialogResult == true)
             {
-                var docInfo = FenvavoService.GetDoctorInfo();
+                var docInfo = UIHelper.WaitForStoredDoctor();
                 dialogResult = new ChangePinWindow(){DocInfoId = docInfo.DoctorInfoId, Owner = GetWindow(this)}.ShowDialog();
                 if (dialogResult == true)
                 {

@@ -2,7 +2,6 @@ using MahApps.Metro.Controls;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using lorvenor.fenvavo.data.access.Model;
 
 namespace lorvenor.fenvavo.ui.Views
 {

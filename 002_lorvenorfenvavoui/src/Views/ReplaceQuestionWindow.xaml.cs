@@ -1,10 +1,11 @@
 using System.Windows;
-using data = lorvenor.fenvavo.data.access;
 using System.Threading;
 using System;
 
 namespace lorvenor.fenvavo.ui.Views
 {
+    using data = lorvenor.fenvavo.data.access;
+
     /// <summary>
     /// Interaction logic for ReplaceQuestionWindow.xaml
     /// </summary>
@@ -28,26 +29,26 @@ namespace lorvenor.fenvavo.ui.Views
             InitializeComponent();
             SourceFile = source;
             DestinationFile = destination;
-            // DontCopy is the default, so closing the window without pressing a button counts as a
-            // skip.
-            ReplaceFile = data.FileReplaceType.DontCopy;
+            // IgnoreAll (don't copy) is the default, so closing the window without pressing a button
+            // counts as a skip.
+            ReplaceFile = data.FileReplaceType.IgnoreAll;
         }
 
         private void buttonReplaceAll_Click(object sender, RoutedEventArgs e)
         {
-            ReplaceFile = data.FileReplaceType.Replace;
+            ReplaceFile = data.FileReplaceType.ReplaceAll;
             Close();
         }
 
         private void buttonDontCopy_Click(object sender, RoutedEventArgs e)
         {
-            ReplaceFile = data.FileReplaceType.DontCopy;
+            ReplaceFile = data.FileReplaceType.IgnoreAll;
             Close();
         }
 
         private void buttonCopyWithKeeping_Click(object sender, RoutedEventArgs e)
         {
-            ReplaceFile = data.FileReplaceType.CopyKeeping;
+            ReplaceFile = data.FileReplaceType.NewIdOneByOne;
             Close();
         }
 

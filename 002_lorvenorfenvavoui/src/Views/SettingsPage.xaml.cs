@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using lorvenor.fenvavo.data.access;
 using lorvenor.fenvavo.ui.Properties;
 
