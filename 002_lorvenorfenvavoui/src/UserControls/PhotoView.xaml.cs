@@ -106,12 +106,14 @@ namespace lorvenor.fenvavo.ui.UserControls
             _filtering = true;
             try
             {
+                // A blank comment must not filter: photos without a comment would drop out.
+                var comment = string.IsNullOrWhiteSpace(textBoxComment.Text) ? null : textBoxComment.Text;
                 var startDate = datePickerStart.SelectedDate;
                 // The end date counts as a whole day.
                 var endDate = datePickerEnd.SelectedDate?.AddDays(1).AddTicks(-1);
                 UIHelper.SetCalendarImage(startDate != null || endDate != null, calendarImage);
 
-                UIHelper.Filter(textBoxComment.Text, tagEditor.GetTags(), startDate, endDate, comboBoxSort.SelectedIndex == 0,
+                UIHelper.Filter(comment, tagEditor.GetTags(), startDate, endDate, comboBoxSort.SelectedIndex == 0,
                     comboBoxArrange.SelectedValue as ArrangeType? ?? ArrangeType.Year, PatientId, sliderZoom.Value, sliderZoom.Value, ref _imagesSource,
                     itemsImages, tagEditor, this, IsImportArea, SettingType, scrollImages);
 
