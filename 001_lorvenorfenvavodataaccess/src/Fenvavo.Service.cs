@@ -178,6 +178,7 @@ namespace lorvenor.fenvavo.data.access
                     }
 
                     Directory.CreateDirectory(path);
+                    foldername = Path.GetFileName(path);
                 }
             }
 

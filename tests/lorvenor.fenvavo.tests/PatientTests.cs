@@ -98,6 +98,22 @@ namespace lorvenor.fenvavo.tests
         }
 
         [Fact]
+        public void PatientsWithTheSameNameAndBirthDateKeepTheirOwnFolders()
+        {
+            using (var profile = new TestProfile())
+            {
+                var first = profile.AddPatient("Anna", "Smith");
+                var second = profile.AddPatient("Anna", "Smith");
+                profile.AddPhoto(first, "a.jpg", DateTime.Today);
+
+                FenvavoService.DeletePatientFolderAndProfImg(FenvavoService.GetPatientById(second.PatientId));
+
+                Assert.NotEqual(first.ProfileFolder, second.ProfileFolder);
+                Assert.True(File.Exists(FenvavoService.GetPatientImages(first.PatientId).Single().FullPath));
+            }
+        }
+
+        [Fact]
         public void SearchFindsPatientsByEveryFieldAndPhotoDates()
         {
             using (var profile = new TestProfile())
