@@ -110,6 +110,7 @@ namespace lorvenor.fenvavo.data.access
 
                 if (doctorInfo == null || !doctorInfo.Aptosphoto)
                 {
+                    SyncInProgress = false;
                     return;
                 }
 
@@ -779,7 +780,7 @@ namespace lorvenor.fenvavo.data.access
                                             {
                                                 conn.MedicalInterventions.AddRange(p.MedicalInterventions.Select(mi => new MedicalIntervention
                                                 {
-                                                    Date = new DateTime(mi.interaction_date, DateTimeKind.Local),
+                                                    Date = new DateTime(mi.interaction_date).ToLocalTime(),
                                                     Operation = mi.medical_intervention,
                                                     Recomendation = mi.recommendation,
                                                     PatientId = pat.PatientId,

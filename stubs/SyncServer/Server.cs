@@ -37,6 +37,7 @@ namespace SyncServer
         private readonly Dictionary<string, Account> _accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
         private TimeSpan _clockOffset;
+        private volatile bool _stopped;
 
         public Server(string prefix)
         {
@@ -52,6 +53,7 @@ namespace SyncServer
 
         public void Stop()
         {
+            _stopped = true;
             _listener.Close();
         }
 
@@ -77,7 +79,7 @@ namespace SyncServer
                 {
                     context = _listener.GetContext();
                 }
-                catch (Exception) when (!_listener.IsListening)
+                catch (Exception) when (_stopped)
                 {
                     return;
                 }
@@ -92,7 +94,15 @@ namespace SyncServer
                     answer = Message(500, ex.Message);
                 }
 
-                Write(context.Response, answer);
+                try
+                {
+                    Write(context.Response, answer);
+                }
+                catch (Exception)
+                {
+                    // The listener itself may have answered and closed the response already, as
+                    // it does with 411 for a POST without Content-Length.
+                }
             }
         }
 
@@ -268,13 +278,14 @@ namespace SyncServer
         }
 
         /// <summary>
-        /// What the account's other devices changed since the given date, deletions included;
-        /// photos and files carry the address of their content in file_data.
+        /// What the account's other devices changed since the given date, as it is now; deletions
+        /// are answered by sync/deleted. Photos and files carry the address of their content in
+        /// file_data.
         /// </summary>
         private Answer Pull(Account account, DateTime? since, string device)
         {
             Func<string, JObject[]> changed = kind => account.Items[kind].Values
-                .Where(item => item.DeviceId != device && (since == null || item.Changed > since))
+                .Where(item => !item.IsDeleted && item.DeviceId != device && (since == null || item.Changed > since))
                 .Select(item => WithFileData(kind, item))
                 .ToArray();
 

@@ -84,7 +84,8 @@ namespace lorvenor.fenvavo.tests
                 // The photo comes after B's sync: B would make its thumbnail with WPF, which Mono lacks.
                 a.Use();
                 var photo = a.Profile.AddPhoto(patient, "face.jpg", new DateTime(2020, 3, 4));
-                DateTime started = DateTime.UtcNow.AddSeconds(-1);
+                var service = new SynchronizationService();
+                int previousRun = service.GetLastSync().ID;
                 a.Sync();
 
                 Assert.Equal(File.ReadAllBytes(photo.FullPath), Download(b.Doctor.Token, "sync/image/" + photo.ImageUniqID));
@@ -95,11 +96,10 @@ namespace lorvenor.fenvavo.tests
                     Assert.True(db.PatientImages.Single(i => i.ImageUniqID == photo.ImageUniqID).IsSynced);
                 }
 
-                var service = new SynchronizationService();
                 var last = service.GetLastSync();
+                Assert.True(last.ID > previousRun);
                 Assert.True(last.Success);
                 Assert.Equal(SyncLocalStatus.Done, last.Status);
-                Assert.True(last.SyncStartDateUTC >= started);
                 Assert.NotNull(last.SyncEndDateUTC);
                 Assert.Equal(last.ID, service.GetLastSuccessSync().ID);
             }
@@ -178,6 +178,7 @@ namespace lorvenor.fenvavo.tests
                 // The server kept nothing of A's run: once B's sync is closed, B gets no patient.
                 Post("sync/rollback", null, b.Doctor.Token);
                 b.Sync();
+                Assert.NotNull(new SynchronizationService().GetLastSuccessSync());
                 Assert.Empty(FenvavoService.GetPatients());
             }
         }

@@ -36,7 +36,7 @@ namespace lorvenor.fenvavo.data.access.Helpers
 
         public static string DateForAPI(this DateTime date)
         {
-            return date.ToString(APPConstants.DATE_FORMAT);
+            return date.ToUniversalTime().ToString(APPConstants.DATE_FORMAT);
         }
     }
 }
