@@ -118,6 +118,7 @@ namespace lorvenor.fenvavo.ui
 
             this.GotFocus += TagEditor_GotFocus;
             this.Loaded += TagEditor_Loaded;
+            this.LostFocus += TagEditor_LostFocus;
 
             Watermark = new Label();
             Watermark.Foreground = Brushes.Gray;
