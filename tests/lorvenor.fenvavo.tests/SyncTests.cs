@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using lorvenor.fenvavo.data.access;
 using lorvenor.fenvavo.data.access.APIModels;
+using lorvenor.fenvavo.ui.Views;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -32,11 +33,12 @@ namespace lorvenor.fenvavo.tests
                 Assert.True(response.ExpirationDate > DateTime.UtcNow);
                 Assert.Equal(email, response.User.Email);
 
-                var stored = Store(response, email);
+                var stored = Store(email);
                 var user = FenvavoService.GetAuthorizedUser();
                 Assert.Equal(stored.DoctorInfoId, user.DoctorInfoId);
                 Assert.Equal(email, user.Email);
-                Assert.Equal(response.Token, user.Token);
+                Assert.Equal(stored.Token, user.Token);
+                Assert.True(user.TokenExpirationDate > DateTime.Now);
                 Assert.Equal(response.User.FirstName, user.FirstName);
 
                 var refused = new SynchronizationService().Auth(email, "");
@@ -213,26 +215,14 @@ namespace lorvenor.fenvavo.tests
         }
 
         /// <summary>
-        /// Stores the signed-in doctor as the login window does: the profile mapped from the answer
-        /// with fresh profile and device ids, then Setup, ClearDoctorInfo and InsertDoctorInfo.
+        /// Signs in and stores the doctor as the login window does: Authorization.Login, then
+        /// Setup, ClearDoctorInfo and InsertDoctorInfo.
         /// </summary>
-        private static DoctorInfo Store(AuthResponse response, string email)
+        private static DoctorInfo Store(string email)
         {
-            var doctor = new DoctorInfo
-            {
-                DoctorInfoId = Guid.NewGuid().ToString(),
-                Email = response.User.Email ?? email,
-                FirstName = response.User.FirstName,
-                LastName = response.User.LastName,
-                Proffesion = response.User.Specialty,
-                Phone = response.User.Phone,
-                Token = response.Token,
-                TokenExpirationDate = response.ExpirationDate,
-                Aptosphoto = response.Purchases != null && response.Purchases.Aptosphoto,
-                DeviceIdentificator = Guid.NewGuid().ToString(),
-                Culture = "en-US",
-                Pin = "000"
-            };
+            var doctor = new Authorization { Email = email, Password = "secret" }.Login();
+            doctor.Culture = "en-US";
+            doctor.Pin = "000";
             FenvavoService.Setup(doctor.Email);
             FenvavoService.ClearDoctorInfo();
             FenvavoService.InsertDoctorInfo(doctor);
@@ -287,7 +277,7 @@ namespace lorvenor.fenvavo.tests
             {
                 _email = email;
                 Profile = new TestProfile(email);
-                Doctor = Store(new SynchronizationService().Auth(email, "secret"), email);
+                Doctor = Store(email);
             }
 
             public TestProfile Profile { get; private set; }
