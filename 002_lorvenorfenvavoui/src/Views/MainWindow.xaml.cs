@@ -31,6 +31,10 @@ namespace lorvenor.fenvavo.ui.Views
             listPatients.ItemsSource = FenvavoService.GetPatients(textBoxSearch.Text, datePickerStart.SelectedDate, datePickerEnd.SelectedDate?.AddDays(1).AddTicks(-1));
         }
 
+        /// <summary>
+        /// Also runs each time the patients tab is shown, so patients added or changed elsewhere
+        /// (the move dialog, a sync) are listed.
+        /// </summary>
         private void patientsFilter_Changed(object sender, RoutedEventArgs e)
         {
             RefreshPatients();

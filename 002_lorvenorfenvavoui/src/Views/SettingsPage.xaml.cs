@@ -256,9 +256,9 @@ namespace lorvenor.fenvavo.ui.Views
                     var msg = message.Messge;
                     try
                     {
-                        // If there is no resource for the key, the raw message text is kept.
-                        // GetString returns null in that case, which concatenates as empty.
-                        msg = _rm.GetString(message.Messge);
+                        // If there is no resource for the key, GetString returns null and the
+                        // raw message text is kept.
+                        msg = _rm.GetString(message.Messge) ?? message.Messge;
                     }
                     catch (Exception) { }
 
