@@ -173,7 +173,7 @@ namespace lorvenor.fenvavo.data.access
                     int i = 1;
                     while (Directory.Exists(path))
                     {
-                        path = string.Format("{0}_{1}", path, i);
+                        path = GetProfilePath(GenerateProfileFolderName(firstName, lastName, string.Format("{0}_{1}", extension, i)));
                         i++;
                     }
 
@@ -420,6 +420,12 @@ namespace lorvenor.fenvavo.data.access
                     }
 
                     entity.Files.Add(fileInDb);
+                }
+                else
+                {
+                    // A stored file was attached with the caller's edits already on it, so they
+                    // are saved as a whole.
+                    db.Entry(fileInDb).State = EntityState.Modified;
                 }
 
                 string extension = Path.GetExtension(file.FullPath);

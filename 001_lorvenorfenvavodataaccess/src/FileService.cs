@@ -326,9 +326,13 @@ namespace lorvenor.fenvavo.data.access
             return "-";
         }
 
+        /// <summary>
+        /// The file is read into memory first, since GDI+ cannot save over the file a bitmap was
+        /// opened from.
+        /// </summary>
         public static void RotateImage(string imagePath, RotateFlipType flip)
         {
-            Bitmap bitmap = new Bitmap(imagePath);
+            Bitmap bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(imagePath)));
             EXIFextractor exif = new EXIFextractor(ref bitmap, "n");
             bitmap.RotateFlip(flip);
             bitmap.Save(imagePath);

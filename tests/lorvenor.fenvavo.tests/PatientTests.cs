@@ -53,6 +53,7 @@ namespace lorvenor.fenvavo.tests
                 string oldFolder = patient.ProfileFolder;
 
                 patient.FirstName = "Anne";
+                patient.Files.Single(f => f.FileTitle == "Scan").Description = "X-ray";
                 FenvavoService.UpdatePatient(patient, new List<MedicalIntervention> { Intervention("Otoplasty") }, patient.Files.ToList(), oldFolder);
 
                 var edited = FenvavoService.GetPatient(added.PatientId, true, true, true);
@@ -64,6 +65,7 @@ namespace lorvenor.fenvavo.tests
                 Assert.Equal("Otoplasty", edited.MedicalInterventions.Single().Operation);
 
                 var removedFile = edited.Files.Single(f => f.FileTitle == "Scan");
+                Assert.Equal("X-ray", removedFile.Description);
                 FenvavoService.UpdatePatient(edited, new List<MedicalIntervention>(), edited.Files.Where(f => f.FileTitle == "Consent").ToList(), edited.ProfileFolder);
 
                 var files = FenvavoService.GetPatient(added.PatientId, includeFiles: true).Files;
@@ -106,7 +108,14 @@ namespace lorvenor.fenvavo.tests
                 var second = profile.AddPatient("Anna", "Smith");
                 profile.AddPhoto(first, "a.jpg", DateTime.Today);
 
-                FenvavoService.DeletePatientFolderAndProfImg(FenvavoService.GetPatientById(second.PatientId));
+                var renamed = FenvavoService.GetPatient(second.PatientId, true, true, true);
+                renamed.FirstName = "Anne";
+                FenvavoService.UpdatePatient(renamed, new List<MedicalIntervention>(), new List<PatientFile>(), second.ProfileFolder);
+                renamed = FenvavoService.GetPatientById(second.PatientId);
+                Assert.Equal("Anne Smith (01_02_1980_1)", renamed.ProfileFolderName);
+                Assert.True(Directory.Exists(renamed.ProfileFolder));
+
+                FenvavoService.DeletePatientFolderAndProfImg(renamed);
 
                 Assert.NotEqual(first.ProfileFolder, second.ProfileFolder);
                 Assert.True(File.Exists(FenvavoService.GetPatientImages(first.PatientId).Single().FullPath));

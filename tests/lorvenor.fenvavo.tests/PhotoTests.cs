@@ -109,13 +109,6 @@ namespace lorvenor.fenvavo.tests
             using (var profile = new TestProfile())
             {
                 var image = profile.AddPhoto(profile.AddPatient("Anna", "Smith"), "a.jpg", DateTime.Today);
-                // System.Drawing under Mono takes the thumbnail's backslash path as it is, so the
-                // thumbnail is written where it will look.
-                using (var thumbnail = new Bitmap(20, 10))
-                {
-                    thumbnail.Save(image.ThumbnailPath);
-                }
-
                 FenvavoService.Rotate(image.FullPath, true);
 
                 using (var photo = new Bitmap(image.FullPath))
