@@ -455,7 +455,9 @@ namespace lorvenor.fenvavo.data.access
                         db.Entry(file).State = EntityState.Deleted;
                     }
 
-                    File.Delete(file.FullPath);
+                    // The copy is deleted where it is now: a rename has already moved the folder
+                    // that the file's Path still names.
+                    File.Delete(Path.Combine(pathToSave, file.UniqName));
                 }
             }
         }

@@ -273,7 +273,7 @@ namespace lorvenor.fenvavo.data.access
             //image is existing
             img.BeginInit();
             img.CacheOption = BitmapCacheOption.OnLoad;
-            img.CreateOptions = BitmapCreateOptions.DelayCreation;
+            img.CreateOptions = BitmapCreateOptions.DelayCreation | BitmapCreateOptions.IgnoreImageCache;
             img.UriSource = new Uri(imageUri);
             img.EndInit();
 
@@ -335,7 +335,12 @@ namespace lorvenor.fenvavo.data.access
             Bitmap bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(imagePath)));
             EXIFextractor exif = new EXIFextractor(ref bitmap, "n");
             bitmap.RotateFlip(flip);
+            // A hidden file (every thumbnail) cannot be opened to be written over, so the hidden
+            // attribute is lifted for the save and put back after it.
+            var attributes = File.GetAttributes(imagePath);
+            File.SetAttributes(imagePath, attributes & ~FileAttributes.Hidden);
             bitmap.Save(imagePath);
+            File.SetAttributes(imagePath, attributes);
         }
 
         /// <summary>

@@ -66,11 +66,13 @@ namespace lorvenor.fenvavo.tests
 
                 var removedFile = edited.Files.Single(f => f.FileTitle == "Scan");
                 Assert.Equal("X-ray", removedFile.Description);
-                FenvavoService.UpdatePatient(edited, new List<MedicalIntervention>(), edited.Files.Where(f => f.FileTitle == "Consent").ToList(), edited.ProfileFolder);
+                string editedFolder = edited.ProfileFolder;
+                edited.FirstName = "Annie";
+                FenvavoService.UpdatePatient(edited, new List<MedicalIntervention>(), edited.Files.Where(f => f.FileTitle == "Consent").ToList(), editedFolder);
 
-                var files = FenvavoService.GetPatient(added.PatientId, includeFiles: true).Files;
-                Assert.Equal("a", File.ReadAllText(files.Single().FullPath));
-                Assert.False(File.Exists(removedFile.FullPath));
+                var renamed = FenvavoService.GetPatient(added.PatientId, includeFiles: true);
+                Assert.Equal("a", File.ReadAllText(renamed.Files.Single().FullPath));
+                Assert.False(File.Exists(Path.Combine(renamed.ProfileFolder, "Files", removedFile.UniqName)));
             }
         }
 

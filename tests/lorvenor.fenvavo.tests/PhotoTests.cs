@@ -76,6 +76,9 @@ namespace lorvenor.fenvavo.tests
                 {
                     Assert.Equal(new[] { "Scar" }, db.Set<Tag>().Select(t => t.Name).ToArray());
                 }
+
+                FenvavoService.DeletePatient(FenvavoService.GetPatient(patient.PatientId));
+                Assert.Empty(FenvavoService.GetTags(null));
             }
         }
 

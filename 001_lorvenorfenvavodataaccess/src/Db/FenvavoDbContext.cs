@@ -5,7 +5,8 @@ namespace lorvenor.fenvavo.data.access.Db
 {
     /// <summary>
     /// Code-first context over one SQLite file. EF6 cannot create SQLite databases, so
-    /// FenvavoDbInitializer creates the tables from Db\Schema.sql.
+    /// FenvavoDbInitializer creates the tables from Db\Schema.sql. Foreign keys are enforced, so
+    /// deleting a photo or a tag drops its PatientImageTags rows, as the many-to-many map expects.
     /// </summary>
     [DbConfigurationType(typeof(FenvavoDbConfiguration))]
     public class FenvavoDbContext : DbContext
@@ -16,7 +17,7 @@ namespace lorvenor.fenvavo.data.access.Db
         }
 
         public FenvavoDbContext(string dbFileName)
-            : base(new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = dbFileName }.ConnectionString), true)
+            : base(new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = dbFileName, ForeignKeys = true }.ConnectionString), true)
         {
         }
 

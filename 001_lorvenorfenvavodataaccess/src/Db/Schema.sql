@@ -30,7 +30,8 @@ CREATE TABLE IF NOT EXISTS [Tags] (
     [Name] nvarchar);
 
 CREATE TABLE IF NOT EXISTS [PatientImageTags] (
-    [PatientImage_PatientImageId] int NOT NULL, [Tag_TagId] int NOT NULL,
+    [PatientImage_PatientImageId] int NOT NULL REFERENCES [PatientImages] ON DELETE CASCADE,
+    [Tag_TagId] int NOT NULL REFERENCES [Tags] ON DELETE CASCADE,
     PRIMARY KEY ([PatientImage_PatientImageId], [Tag_TagId]));
 
 CREATE TABLE IF NOT EXISTS [PatientFiles] (
