@@ -322,8 +322,12 @@ namespace lorvenor.fenvavo.ui
             AssistListBox.MaxHeight = 100;
             AssistListBox.Margin = new Thickness(0);
             AssistListBox.MinWidth = 100;
+            // Loaded runs each time the control is attached, so the handlers are removed first
+            // and each stays subscribed once.
             // Inserts on a single left-button release, not a double click.
+            AssistListBox.MouseLeftButtonUp -= AssistListBox_MouseDoubleClick;
             AssistListBox.MouseLeftButtonUp += AssistListBox_MouseDoubleClick;
+            AssistListBox.PreviewKeyDown -= AssistListBox_PreviewKeyDown;
             AssistListBox.PreviewKeyDown += AssistListBox_PreviewKeyDown;
             AssistPopup.Child = AssistListBox;
             AssistPopup.PlacementTarget = this;
@@ -338,7 +342,9 @@ namespace lorvenor.fenvavo.ui
             AllSourceListBox.MaxHeight = 100;
             AllSourceListBox.Margin = new Thickness(0);
             AllSourceListBox.MinWidth = 100;
+            AllSourceListBox.MouseLeftButtonUp -= AllSource_MouseDoubleClick;
             AllSourceListBox.MouseLeftButtonUp += AllSource_MouseDoubleClick;
+            AllSourceListBox.PreviewKeyDown -= AllSourceListBox_PreviewKeyDown;
             AllSourceListBox.PreviewKeyDown += AllSourceListBox_PreviewKeyDown;
             AllSourcePopup.Child = AllSourceListBox;
             AllSourcePopup.PlacementTarget = this;
@@ -378,7 +384,7 @@ namespace lorvenor.fenvavo.ui
             if (e.Key == Key.Enter || e.Key == Key.Tab || e.Key == Key.Space)
             {
                 //custom:
-                InsertAssistWord();
+                AllSource_MouseDoubleClick(sender, null);
                 e.Handled = true;
             }
             else if (e.Key == Key.Back)
@@ -393,9 +399,12 @@ namespace lorvenor.fenvavo.ui
         {
             if (AllSourceListBox.SelectedIndex != -1)
             {
-                // Drops as many leading characters as were typed, so only the rest is inserted.
-                // Typing "car" and picking "cardio" inserts "dio".
-                var text = AllSourceListBox.SelectedItem.ToString().Remove(0, sbLastWords.Length);
+                // When the item starts with the typed text (case ignored, as the filter compares),
+                // only the rest is inserted: typing "car" and picking "cardio" inserts "dio".
+                // Otherwise the typed text is erased and the whole item is inserted.
+                var text = AllSourceListBox.SelectedItem.ToString();
+                if (text.ToUpper().StartsWith(sbLastWords.ToString().ToUpper(), StringComparison.Ordinal)) text = text.Remove(0, sbLastWords.Length);
+                else CaretPosition.DeleteTextInRun(-sbLastWords.Length);
                 if (AutoAddWhiteSpaceAfterTriggered) text = text + ";";
                 InsertText(text);
                 HandleTokenTextChanged();
@@ -414,9 +423,11 @@ namespace lorvenor.fenvavo.ui
 
             if (AssistListBox.SelectedIndex != -1)
             {
-                // Same trimming as the all-source list: the typed prefix length is cut from the
-                // selected item.
-                var text = AssistListBox.SelectedItem.ToString().Remove(0, sbLastWords.Length);
+                // Same trimming as the all-source list: the typed text is cut from the selected
+                // item when it starts with it, else the typed text is replaced by the item.
+                var text = AssistListBox.SelectedItem.ToString();
+                if (text.ToUpper().StartsWith(sbLastWords.ToString().ToUpper(), StringComparison.Ordinal)) text = text.Remove(0, sbLastWords.Length);
+                else CaretPosition.DeleteTextInRun(-sbLastWords.Length);
                 if (AutoAddWhiteSpaceAfterTriggered) text = text + ";";
                 InsertText(text);
                 HandleTokenTextChanged();
