@@ -122,10 +122,19 @@ namespace lorvenor.fenvavo.ui.Views
             if (result == true)
             {
                 var fullPath = openFileDialog.FileName;
+                try
+                {
+                    // The whole file is read into memory at pick time, so later changes on disk are
+                    // not picked up.
+                    this.FileContents = System.IO.File.ReadAllBytes(fullPath);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // A locked or unreadable file is not taken; the earlier choice stays.
+                    UIHelper.ShowError(Properties.Resources.Error, ex.Message);
+                    return;
+                }
                 this.SetSelectedFileByFullPath(fullPath);
-                // The whole file is read into memory at pick time, so later changes on disk are
-                // not picked up.
-                this.FileContents = System.IO.File.ReadAllBytes(fullPath);
                 this.FullPath = fullPath;
             }
         }

@@ -110,7 +110,7 @@ namespace lorvenor.fenvavo.ui.Views
             {
                 string name = System.IO.Path.GetFileName(file);
                 string dest = System.IO.Path.Combine(destFolder, name);
-                File.Copy(file, dest);
+                File.Copy(file, dest, true);
             }
             string[] folders = Directory.GetDirectories(sourceFolder);
             foreach (string folder in folders)
