@@ -25,6 +25,12 @@ namespace lorvenor.fenvavo.ui
                     return;
                 }
                 doctor = UIHelper.WaitForStoredDoctor();
+                // A profile that failed to store leaves no doctor, and the program ends.
+                if (doctor == null)
+                {
+                    Shutdown();
+                    return;
+                }
             }
 
             if (!string.IsNullOrEmpty(doctor.Culture))

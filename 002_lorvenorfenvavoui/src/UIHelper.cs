@@ -280,6 +280,7 @@ namespace lorvenor.fenvavo.ui
                     // After the modal viewer closes, focus goes back to the window that owns the
                     // loading window.
                     loading.Owner.Activate();
+                    loading.Close();
                 }
                 else
                 {
@@ -297,6 +298,7 @@ namespace lorvenor.fenvavo.ui
 
                     compareWindow.ShowDialog();
                     loading.Owner.Activate();
+                    loading.Close();
                 }
             });
         }
@@ -593,11 +595,13 @@ namespace lorvenor.fenvavo.ui
                     }
                 };
             // The loading window is hidden when the worker completes, also when the list was empty
-            // and nothing was deleted.
+            // and nothing was deleted. A failed delete is shown to the user.
             deleteWorker.RunWorkerCompleted +=
                 (ws, we) =>
                 {
                     loading.Hide();
+                    if (we.Error != null)
+                        ShowError(Resources.Error, we.Error.Message);
                 };
             deleteWorker.RunWorkerAsync();
         }
@@ -707,7 +711,7 @@ namespace lorvenor.fenvavo.ui
                 // one after another.
                 GC.Collect();
             }
-            catch { }
+            catch { image.Dispose(); }
         }
 
         public static void RunExplorerAndOpenFile(string fileName)

@@ -79,9 +79,9 @@ namespace lorvenor.fenvavo.ui.Views
             bw.RunWorkerCompleted += (delegate(object ws, RunWorkerCompletedEventArgs we)
             {
                 if (we.Error != null)
-                    throw we.Error;
+                    UIHelper.ShowMessage(Properties.Resources.Error, we.Error.Message, true, false);
                 // The loading window is hidden only once the worker has finished storing the
-                // profile.
+                // profile, or has failed to.
                 window.Hide();
             });
             bw.RunWorkerAsync();
