@@ -382,7 +382,7 @@ namespace lorvenor.fenvavo.data.access
 
         /// <summary>
         /// Every incoming file is written to disk again under a new GUID name, even when it already
-        /// has a row. Files of the patient whose id is not in the incoming list are treated as
+        /// has a row, and the copy it had is deleted. Files of the patient whose id is not in the incoming list are treated as
         /// removed: synced ones are soft-deleted so the removal can sync, unsynced ones lose their
         /// row, and in both cases the disk copy is deleted.
         /// </summary>
@@ -397,11 +397,11 @@ namespace lorvenor.fenvavo.data.access
                 newFileIds.Add(file.PatientFileId);
                 PatientFile fileInDb = new PatientFile();
 
-                // An incoming file is matched to an existing row only by ExternalID. Without one,
-                // a new row is always created.
-                if (!string.IsNullOrEmpty(file.ExternalID))
+                // An incoming file is matched to an existing row by ExternalID, or by its row id when
+                // it has none. Without either, a new row is created.
+                if (!string.IsNullOrEmpty(file.ExternalID) || file.PatientFileId > 0)
                 {
-                    var dbFile = entity.Files?.FirstOrDefault(f => f.ExternalID == file.ExternalID);
+                    var dbFile = entity.Files?.FirstOrDefault(f => string.IsNullOrEmpty(file.ExternalID) ? f.PatientFileId == file.PatientFileId : f.ExternalID == file.ExternalID);
                     if (dbFile != null)
                     {
                         fileInDb = dbFile;
@@ -431,10 +431,16 @@ namespace lorvenor.fenvavo.data.access
                 string extension = Path.GetExtension(file.FullPath);
                 string guid = Guid.NewGuid().ToString("N") + extension;
                 string filepath = GetUniqueFilePath(Path.Combine(pathToSave, guid));
+                string previousCopy = fileInDb.UniqName;
 
                 fileInDb.Path = GetPatientFileRelativePath(filepath, entity.ProfileFolderName);
                 fileInDb.UniqName = guid;
                 File.WriteAllBytes(filepath, file.Contents);
+
+                if (previousCopy != null)
+                {
+                    File.Delete(Path.Combine(pathToSave, previousCopy));
+                }
             }
 
             var questionableFiles = entity.Files?.Where(f => newFileIds != null && !newFileIds.Contains(f.PatientFileId)).ToList();
@@ -702,7 +708,7 @@ namespace lorvenor.fenvavo.data.access
         {
             using (var db = FenvavoDbService.GetDb())
             {
-                if (GetPatientImagesQueryById(db, false, selectedImageIds.ToArray()).Any(image => image.Tags.Any()))
+                if (GetPatientImagesQueryById(db, false, selectedImageIds.ToArray()).Any(image => image.Comment != null && image.Comment != ""))
                 {
                     return true;
                 }
@@ -716,7 +722,7 @@ namespace lorvenor.fenvavo.data.access
         {
             using (var db = FenvavoDbService.GetDb())
             {
-                if (GetPatientImagesQueryById(db, false, selectedImageIds.ToArray()).Any(image => image.Comment != null && image.Comment != ""))
+                if (GetPatientImagesQueryById(db, false, selectedImageIds.ToArray()).Any(image => image.Tags.Any()))
                 {
                     return true;
                 }
@@ -1370,10 +1376,14 @@ namespace lorvenor.fenvavo.data.access
             }
         }
 
+        /// <summary>
+        /// RelatedPath holds the full path of a photo added on this machine and a folder-relative
+        /// one for a synced photo, so rows are found by file name and matched on their full path.
+        /// </summary>
         private static PatientImage GetPatientImageByFullPathImpl(FenvavoDbContext db, bool track, params string[] imagePathes)
         {
-
-            return GetPatientImagesQueryByRelatedPath(db, track, imagePathes).SingleOrDefault();
+            var fullPathes = imagePathes.Select(Path.GetFullPath).ToList();
+            return GetPatientImagesQueryByFullPath(db, track, imagePathes).AsEnumerable().SingleOrDefault(q => q.FullPath != null && fullPathes.Contains(Path.GetFullPath(q.FullPath)));
         }
 
         private static PatientImage GetPatientImageByRelatedPathImpl(FenvavoDbContext db, bool track, params string[] imagePathes)
@@ -1434,7 +1444,8 @@ namespace lorvenor.fenvavo.data.access
                 query = db.PatientImages.Include("Tags").Include("Patient").AsQueryable();
             }
 
-            query = query.Where(q => imagePathes.Contains(q.RelatedPath));
+            var fileNames = imagePathes.Select(Path.GetFileName).ToList();
+            query = query.Where(q => fileNames.Contains(q.FileName));
             return query;
         }
 

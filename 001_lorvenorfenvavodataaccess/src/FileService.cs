@@ -52,23 +52,24 @@ namespace lorvenor.fenvavo.data.access
         /// </summary>
         public static void CopyImageWithDateTaken(string path, string destPath, DateTime dateTaken)
         {
-            Bitmap image = new Bitmap(path);
-            PropertyItem[] propItems = image.PropertyItems;
-            Encoding utf8 = Encoding.UTF8;
-            // PropertyItem has no public constructor, so an instance is created without running
-            // one and then filled in.
-            PropertyItem dateTakenPropertyItem = (PropertyItem)FormatterServices.GetUninitializedObject(typeof(PropertyItem));
-            dateTakenPropertyItem.Id = DateTakenPropertyItemId;
-            // EXIF dates use the form yyyy:MM:dd HH:mm:ss, and ASCII values must end with a null
-            // byte, so 20 bytes in all.
-            var byteData = utf8.GetBytes(dateTaken.ToString("yyyy:MM:dd HH:mm:ss") + "\0"); //null terminate
-            dateTakenPropertyItem.Value = byteData;
-            dateTakenPropertyItem.Len = byteData.Length;
-            // Type 2 is the EXIF ASCII type.
-            dateTakenPropertyItem.Type = 2; 
-            image.SetPropertyItem(dateTakenPropertyItem);
-            image.Save(destPath);
-            image.Dispose();
+            using (Bitmap image = new Bitmap(path))
+            {
+                PropertyItem[] propItems = image.PropertyItems;
+                Encoding utf8 = Encoding.UTF8;
+                // PropertyItem has no public constructor, so an instance is created without running
+                // one and then filled in.
+                PropertyItem dateTakenPropertyItem = (PropertyItem)FormatterServices.GetUninitializedObject(typeof(PropertyItem));
+                dateTakenPropertyItem.Id = DateTakenPropertyItemId;
+                // EXIF dates use the form yyyy:MM:dd HH:mm:ss, and ASCII values must end with a null
+                // byte, so 20 bytes in all.
+                var byteData = utf8.GetBytes(dateTaken.ToString("yyyy:MM:dd HH:mm:ss") + "\0"); //null terminate
+                dateTakenPropertyItem.Value = byteData;
+                dateTakenPropertyItem.Len = byteData.Length;
+                // Type 2 is the EXIF ASCII type.
+                dateTakenPropertyItem.Type = 2; 
+                image.SetPropertyItem(dateTakenPropertyItem);
+                image.Save(destPath);
+            }
         }
 
         #region TagService
@@ -107,7 +108,9 @@ namespace lorvenor.fenvavo.data.access
         /// </summary>
         public static void CorrectImageOrientation(string imagePath)
         {
-            Bitmap bitmap = new Bitmap(imagePath);            
+            // The file is read into memory first, so the bitmap does not lock it and can be saved
+            // over it.
+            Bitmap bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(imagePath)));
             try
             {
                 EXIFextractor eXIFextractor = new EXIFextractor(ref bitmap, "n");
@@ -132,8 +135,7 @@ namespace lorvenor.fenvavo.data.access
             finally
             {
                 bitmap.Dispose();
-                // Forces a collection so GDI+ releases its lock on the file soon after the bitmap
-                // is disposed.
+                // Forces a collection so the large bitmap is freed at once.
                 GC.Collect();
             }         
         }
@@ -328,19 +330,26 @@ namespace lorvenor.fenvavo.data.access
 
         /// <summary>
         /// The file is read into memory first, since GDI+ cannot save over the file a bitmap was
-        /// opened from.
+        /// opened from. The bitmap is disposed on every path.
         /// </summary>
         public static void RotateImage(string imagePath, RotateFlipType flip)
         {
             Bitmap bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(imagePath)));
-            EXIFextractor exif = new EXIFextractor(ref bitmap, "n");
-            bitmap.RotateFlip(flip);
-            // A hidden file (every thumbnail) cannot be opened to be written over, so the hidden
-            // attribute is lifted for the save and put back after it.
-            var attributes = File.GetAttributes(imagePath);
-            File.SetAttributes(imagePath, attributes & ~FileAttributes.Hidden);
-            bitmap.Save(imagePath);
-            File.SetAttributes(imagePath, attributes);
+            try
+            {
+                EXIFextractor exif = new EXIFextractor(ref bitmap, "n");
+                bitmap.RotateFlip(flip);
+                // A hidden file (every thumbnail) cannot be opened to be written over, so the hidden
+                // attribute is lifted for the save and put back after it.
+                var attributes = File.GetAttributes(imagePath);
+                File.SetAttributes(imagePath, attributes & ~FileAttributes.Hidden);
+                bitmap.Save(imagePath);
+                File.SetAttributes(imagePath, attributes);
+            }
+            finally
+            {
+                bitmap.Dispose();
+            }
         }
 
         /// <summary>

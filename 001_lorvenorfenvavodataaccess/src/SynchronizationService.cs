@@ -148,6 +148,8 @@ namespace lorvenor.fenvavo.data.access
                 {
                     if (ex.InnerException.InnerException is WebException || ex.InnerException.InnerException is TimeoutException || ex.InnerException.InnerException is IOException)
                         DataSynced?.Invoke(this, new SyncMessage { Messge = "network_problem" });
+                    else
+                        DataSynced?.Invoke(this, new SyncMessage { Messge = ex.Message });
                 }
                 else
                     DataSynced?.Invoke(this, new SyncMessage { Messge = ex.Message });
@@ -195,6 +197,9 @@ namespace lorvenor.fenvavo.data.access
                 var total = conn.Database.SqlQuery<int>(countPatientsQuery).First();
                 while (total > 0)
                 {
+                    // Counted before the batch is read, so a batch that fails does not loop forever.
+                    total -= count;
+
                     SyncLog log = new SyncLog
                     {
                         SyncStartDateUTC = DateTime.Now.ToUniversalTime(),
@@ -228,9 +233,8 @@ namespace lorvenor.fenvavo.data.access
                             }
                         }, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                        DataSynced?.Invoke(this, new SyncMessage { Messge = "sending_patients", Numbers = $"({total})" });
+                        DataSynced?.Invoke(this, new SyncMessage { Messge = "sending_patients", Numbers = $"({total + count})" });
 
-                        total -= patinetscount;
                         var response = _apiProvider.Post<BaseResponse<SyncDataDTO>>(APIConstants.SynchPath, requestBody, headers);
 
                         if (response.Code == SyncProgressCode)
@@ -245,7 +249,8 @@ namespace lorvenor.fenvavo.data.access
                             {
                                 if (patient.IsDeleted)
                                 {
-                                    conn.Patients.Remove(patient);
+                                    // The patient was read with plain SQL, so it is attached as deleted.
+                                    conn.Entry(patient).State = EntityState.Deleted;
                                 }
                                 else
                                 {
@@ -366,7 +371,9 @@ namespace lorvenor.fenvavo.data.access
                         var getInfoPath = $"{APIConstants.SynchPath}/{syncID}";
                         var getSyncInfoResponse = _apiProvider.Get<BaseResponse<UploadFilesDTO>>(getInfoPath, headers);
                        
-                        var totalSent = images;
+                        // While the sync stays open and its required images could not be read, no
+                        // image of the batch counts as sent.
+                        var totalSent = getSyncInfoResponse.Data == null && response.SyncStatus == SyncStatus.Idle ? new List<PatientImage>() : images;
                         if (getSyncInfoResponse.Data?.RequiredImages!=null && response.SyncID!=null && response.SyncStatus == SyncStatus.Idle)
                         {
 
@@ -435,7 +442,7 @@ namespace lorvenor.fenvavo.data.access
                             conn.SaveChanges();
                         }
 
-                        foreach (var deletedImage in deletedImages)
+                        foreach (var deletedImage in deletedImages.Where(totalSent.Contains))
                         {
 
                             conn.Database.ExecuteSqlCommand("Delete from PatientImages where ImageUniqID=@p0", deletedImage.ImageUniqID);
@@ -557,7 +564,7 @@ namespace lorvenor.fenvavo.data.access
                                   
                                     if (getSyncInfoResponse.Data?.RequiredFiles!=null)
                                     {
-                                        totalSent = files.Where(x => getSyncInfoResponse.Data.RequiredFiles.Contains(x.ExternalID)).ToList();
+                                        totalSent = files.Where(x => !getSyncInfoResponse.Data.RequiredFiles.Contains(x.ExternalID)).ToList();
                                         var requiredFilesIDs = new List<string>();
                                         if (getSyncInfoResponse.Data.RequiredFiles != null)
                                             requiredFilesIDs.AddRange(getSyncInfoResponse.Data.RequiredFiles);
@@ -605,7 +612,7 @@ namespace lorvenor.fenvavo.data.access
                                 }
                                 foreach (var file in filestoDelete)
                                 {
-                                    conn.PatientFiles.RemoveRange(conn.PatientFiles.Where(f => f.IsDeleted));
+                                    conn.PatientFiles.Remove(file);
                                 }
 
                                 conn.SaveChanges();
@@ -646,6 +653,10 @@ namespace lorvenor.fenvavo.data.access
                     conn.SyncLogs.Add(syncLog);
 
                     conn.SaveChanges();
+
+                    // What the posts of this sync could not send is kept for the next sync: the
+                    // clean-up after the pull runs only when nothing was left unsent.
+                    bool allSent = conn.Database.SqlQuery<int>("Select (Select COUNT(*) from Patients where IsSynced=0) + (Select COUNT(*) from PatientImages where IsSynced=0) + (Select COUNT(*) from PatientFiles where IsSynced=0)").First() == 0;
 
                     string body = JsonConvert.SerializeObject(new SyncRequest(GetDeviceID(conn), GetLastSyncDate(conn)), Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
@@ -792,188 +803,189 @@ namespace lorvenor.fenvavo.data.access
                                         }
                                     }
                                 }
-                                if (response.Data.Images != null)
+                            }
+                            if (response.Data.Images != null)
+                            {
+                                for (int i = 0, count = response.Data.Images.Count(); i < count; i++)
                                 {
-                                    for (int i = 0, count = response.Data.Images.Count(); i < count; i++)
+                                    int index = i + 1;
+                                    DataSynced?.Invoke(this, new SyncMessage { Messge = "downloading_images",  Numbers = $"({index}/{count})" });
+
+
+
+                                    ImagesDTO image = response.Data.Images[i];
+
+                                    if (image.IsDeleted)
                                     {
-                                        int index = i + 1;
-                                        DataSynced?.Invoke(this, new SyncMessage { Messge = "downloading_images",  Numbers = $"({index}/{count})" });
+                                        DeleteImage(conn, image.Identifier);
+                                    }
+                                    else
+                                    {
+                                        #region Another version
 
+                                        var existingImage = conn.PatientImages.FirstOrDefault(img => img.ImageUniqID == image.Identifier);
 
+                                        var person = conn.Patients.FirstOrDefault(p => p.PatientId == image.PatientIdentifier);
 
-                                        ImagesDTO image = response.Data.Images[i];
-
-                                        if (image.IsDeleted)
+                                        if (existingImage != null)
                                         {
-                                            DeleteImage(conn, image.Identifier);
-                                        }
-                                        else
-                                        {
-                                            #region Another version
+                                            bool isFromImport = existingImage.PatientId == null;
+                                            string oldImagePath = existingImage.RelatedPath;
+                                            existingImage.Comment = image.Comment;
+                                            existingImage.CreateDate = new DateTime(image.CreateDate).ToLocalTime();
+                                            existingImage.FileURL = image.FileData;
+                                            existingImage.FileName = image.FileName;
 
-                                            var existingImage = conn.PatientImages.FirstOrDefault(img => img.ImageUniqID == image.Identifier);
+                                            existingImage.IsSynced = true;
+                                            existingImage.LastModifiedDate = DateTime.Now;
+                                            existingImage.PatientId = person == null || person.IsSystem ? null : person.PatientId;
+                                            existingImage.ImageDate = new DateTime(image.TakenDate).ToLocalTime();
+                                            existingImage.SyncID = response.Data?.SyncID;
+                                            existingImage.Message = response.Message;
 
-                                            var person = conn.Patients.FirstOrDefault(p => p.PatientId == image.PatientIdentifier);
+                                            FenvavoService.SetPatientImageTagsAndCommentImpl(existingImage, image.Tags, image.Comment, conn, true);
 
-                                            if (existingImage != null)
+                                            if (existingImage.PatientId != null && person != null)
                                             {
-                                                bool isFromImport = existingImage.PatientId == null;
-                                                string oldImagePath = existingImage.RelatedPath;
-                                                existingImage.Comment = image.Comment;
-                                                existingImage.CreateDate = new DateTime(image.CreateDate).ToLocalTime();
-                                                existingImage.FileURL = image.FileData;
-                                                existingImage.FileName = image.FileName;
+                                                existingImage.RelatedPath = person.ProfileFolderName + "/" + existingImage.FileName;
+                                            }
+                                            string hash = FileMD5Hash(existingImage.RelatedPath, existingImage.PatientId == null, false);
 
-                                                existingImage.IsSynced = true;
-                                                existingImage.LastModifiedDate = DateTime.Now;
-                                                existingImage.PatientId = person == null || person.IsSystem ? null : person.PatientId;
-                                                existingImage.ImageDate = new DateTime(image.TakenDate).ToLocalTime();
-                                                existingImage.SyncID = response.Data?.SyncID;
-                                                existingImage.Message = response.Message;
-
-                                                FenvavoService.SetPatientImageTagsAndCommentImpl(existingImage, image.Tags, image.Comment, conn, true);
-
-                                                if (existingImage.PatientId != null && person != null)
-                                                {
-                                                    existingImage.RelatedPath = person.ProfileFolderName + "/" + existingImage.FileName;
-                                                }
-                                                string hash = FileMD5Hash(existingImage.RelatedPath, existingImage.PatientId == null, false);
-
-                                                //there might be some case if file is corrupted by some editors or etc.
-                                                if (image.Hash == hash)
-                                                {
-                                                    existingImage.IsDownloaded = true;
-                                                }
-                                                else
-                                                {
-                                                    existingImage.IsDownloaded = false;
-                                                    DownloadImage(conn, headers, existingImage, oldImagePath, isFromImport);
-                                                }
-
-                                                existingImage.ThumbnailPath = FenvavoService.CreateAndSaveThumb(existingImage.FullPath);
-                                                conn.SaveChanges();
+                                            //there might be some case if file is corrupted by some editors or etc.
+                                            if (image.Hash == hash)
+                                            {
+                                                existingImage.IsDownloaded = true;
                                             }
                                             else
                                             {
-                                                var newimge = new PatientImage
-                                                {
-                                                    Comment = image.Comment,
-                                                    CreateDate = new DateTime(image.CreateDate).ToLocalTime(),
-                                                    FileURL = image.FileData,
-                                                    FileName = image.FileName,
-                                                    ImageUniqID = image.Identifier,
-                                                    IsDownloaded = false,
-                                                    IsSynced = true,
-                                                    LastModifiedDate = DateTime.Now,
-                                                    PatientId = person == null || person.IsSystem ? null : person.PatientId,
-                                                    RelatedPath = image.Path,
-                                                    SyncID = response.Data?.SyncID,
-                                                    Message = response.Message,
-                                                    IsDeleted = image.IsDeleted,
-                                                    ImageDate = new DateTime(image.TakenDate).ToLocalTime()
-                                                };
-
-                                                FenvavoService.SetPatientImageTagsAndCommentImpl(newimge, image.Tags, image.Comment, conn, true);
-
-                                                if (newimge.PatientId != null && person != null)
-                                                {
-
-
-                                                    newimge.RelatedPath = person.ProfileFolderName + "/" + newimge.FileName;
-                                                }
-                                                string imagePath = DownloadImage(conn, headers, newimge);
-
-                                                newimge.ThumbnailPath = FenvavoService.CreateAndSaveThumb(imagePath);
-
-                                                conn.PatientImages.Add(newimge);
-                                                conn.SaveChanges();
+                                                existingImage.IsDownloaded = false;
+                                                DownloadImage(conn, headers, existingImage, oldImagePath, isFromImport);
                                             }
-                                            #endregion
 
+                                            existingImage.ThumbnailPath = FenvavoService.CreateAndSaveThumb(existingImage.FullPath);
+                                            conn.SaveChanges();
                                         }
-
-                                    }
-                                }
-
-
-                                //save patient files
-                                if (response.Data.Files != null)
-                                {
-                                    for (int i = 0, count = response.Data.Files.Count(); i < count; i++)
-                                    {
-
-                                        int index = i + 1;
-
-                                        DataSynced?.Invoke(this, new SyncMessage { Messge = "downloading_files",  Numbers = $"({index}/{count})" });
-                                        var file = response.Data.Files[i];
-
-                                        var person = conn.Patients.FirstOrDefault(p => p.PatientId == file.PatientIdentifier);
-                                        if (person != null)
+                                        else
                                         {
-                                            var existingFile = conn.PatientFiles.FirstOrDefault(f => f.ExternalID == file.Identifier);
-                                            if (existingFile != null)
+                                            var newimge = new PatientImage
                                             {
-                                                var path = existingFile.FullPath;
-                                                if (IsInsideFolder(path, FenvavoService.PhotosPath) && File.Exists(path))
-                                                    File.Delete(path);
+                                                Comment = image.Comment,
+                                                CreateDate = new DateTime(image.CreateDate).ToLocalTime(),
+                                                FileURL = image.FileData,
+                                                FileName = image.FileName,
+                                                ImageUniqID = image.Identifier,
+                                                IsDownloaded = false,
+                                                IsSynced = true,
+                                                LastModifiedDate = DateTime.Now,
+                                                PatientId = person == null || person.IsSystem ? null : person.PatientId,
+                                                RelatedPath = image.Path,
+                                                SyncID = response.Data?.SyncID,
+                                                Message = response.Message,
+                                                IsDeleted = image.IsDeleted,
+                                                ImageDate = new DateTime(image.TakenDate).ToLocalTime()
+                                            };
 
-                                                conn.PatientFiles.Remove(existingFile);
-                                            }
+                                            FenvavoService.SetPatientImageTagsAndCommentImpl(newimge, image.Tags, image.Comment, conn, true);
 
-                                            if (!file.IsDeleted)
+                                            if (newimge.PatientId != null && person != null)
                                             {
 
-                                                 var newfile = new PatientFile
-                                                {
-                                                    CreateDate = new DateTime(file.CreateDate).ToLocalTime(),
-                                                    FileURL = file.FileData,
-                                                    Description = file.Description,
-                                                    FileTitle = file.Title,
-                                                    Path = person.ProfileFolderName + "/" + FileHelper.FileFolderName + "/" + file.UniqName,
-                                                    ExternalID = file.Identifier,
-                                                    LastChangeDate = DateTime.Now,
-                                                    OriginalFileName = file.FileName,
-                                                    Date = new DateTime(file.RegistrationDate).ToLocalTime(),
-                                                    UniqName = file.UniqName,
-                                                    PatientId = person.PatientId,
-                                                    IsDeleted = file.IsDeleted,
 
-                                                    IsSynced = true,
-                                                    IsSuccess = true
-                                                };
-
-                                                if (!IsInsideFolder(newfile.FullPath, FenvavoService.PhotosPath))
-                                                {
-                                                    throw new IOException("Invalid file path: " + file.UniqName);
-                                                }
-
-                                                conn.PatientFiles.Add(newfile);
-                                                conn.SaveChanges();
-
-                                                //save it to folder
-                                                var savePath = newfile.FullPath;
-
-                                                var result = _apiProvider.Get(file.FileData, headers);
-
-                                                if (result != null)
-                                                {
-
-                                                    SaveFile(savePath, null, result);
-
-                                                    newfile.IsDownloaded = true;
-                                                    conn.SaveChanges();
-                                                }
+                                                newimge.RelatedPath = person.ProfileFolderName + "/" + newimge.FileName;
                                             }
+                                            string imagePath = DownloadImage(conn, headers, newimge);
 
+                                            newimge.ThumbnailPath = FenvavoService.CreateAndSaveThumb(imagePath);
+
+                                            conn.PatientImages.Add(newimge);
+                                            conn.SaveChanges();
                                         }
-
-
+                                        #endregion
 
                                     }
+
                                 }
                             }
 
-                            conn.Database.ExecuteSqlCommand(@"Delete From Patients where IsDeleted=1;  Delete From PatientImages where IsDeleted=1;  Delete From PatientFiles where IsDeleted=1;  Update Patients set IsSynced=1 where IsSynced=0; ");
+
+                            //save patient files
+                            if (response.Data.Files != null)
+                            {
+                                for (int i = 0, count = response.Data.Files.Count(); i < count; i++)
+                                {
+
+                                    int index = i + 1;
+
+                                    DataSynced?.Invoke(this, new SyncMessage { Messge = "downloading_files",  Numbers = $"({index}/{count})" });
+                                    var file = response.Data.Files[i];
+
+                                    var person = conn.Patients.FirstOrDefault(p => p.PatientId == file.PatientIdentifier);
+                                    if (person != null)
+                                    {
+                                        var existingFile = conn.PatientFiles.FirstOrDefault(f => f.ExternalID == file.Identifier);
+                                        if (existingFile != null)
+                                        {
+                                            var path = existingFile.FullPath;
+                                            if (IsInsideFolder(path, FenvavoService.PhotosPath) && File.Exists(path))
+                                                File.Delete(path);
+
+                                            conn.PatientFiles.Remove(existingFile);
+                                        }
+
+                                        if (!file.IsDeleted)
+                                        {
+
+                                             var newfile = new PatientFile
+                                            {
+                                                CreateDate = new DateTime(file.CreateDate).ToLocalTime(),
+                                                FileURL = file.FileData,
+                                                Description = file.Description,
+                                                FileTitle = file.Title,
+                                                Path = person.ProfileFolderName + "/" + FileHelper.FileFolderName + "/" + file.UniqName,
+                                                ExternalID = file.Identifier,
+                                                LastChangeDate = DateTime.Now,
+                                                OriginalFileName = file.FileName,
+                                                Date = new DateTime(file.RegistrationDate).ToLocalTime(),
+                                                UniqName = file.UniqName,
+                                                PatientId = person.PatientId,
+                                                IsDeleted = file.IsDeleted,
+
+                                                IsSynced = true,
+                                                IsSuccess = true
+                                            };
+
+                                            if (!IsInsideFolder(newfile.FullPath, FenvavoService.PhotosPath))
+                                            {
+                                                throw new IOException("Invalid file path: " + file.UniqName);
+                                            }
+
+                                            conn.PatientFiles.Add(newfile);
+                                            conn.SaveChanges();
+
+                                            //save it to folder
+                                            var savePath = newfile.FullPath;
+
+                                            var result = _apiProvider.Get(file.FileData, headers);
+
+                                            if (result != null)
+                                            {
+
+                                                SaveFile(savePath, null, result);
+
+                                                newfile.IsDownloaded = true;
+                                                conn.SaveChanges();
+                                            }
+                                        }
+
+                                    }
+
+
+
+                                }
+                            }
+
+                            if (allSent)
+                                conn.Database.ExecuteSqlCommand(@"Delete From Patients where IsDeleted=1;  Delete From PatientImages where IsDeleted=1;  Delete From PatientFiles where IsDeleted=1;  Update Patients set IsSynced=1 where IsSynced=0; ");
                         }
 
                         syncLog.Message = response.Message;
@@ -1108,9 +1120,9 @@ namespace lorvenor.fenvavo.data.access
         {
             if (oldRelPath != null)
             {
-                var oldFile = isImport ? Path.Combine(FenvavoService.PhotosPath, oldRelPath) : Path.Combine(FenvavoService.PhotosPath, oldRelPath);
+                var oldFile = isImport ? Path.Combine(FenvavoService.UserBasePath, oldRelPath) : Path.Combine(FenvavoService.PhotosPath, oldRelPath);
 
-                if (IsInsideFolder(oldFile, FenvavoService.PhotosPath) && File.Exists(oldFile))
+                if (IsInsideFolder(oldFile, isImport ? FenvavoService.ImportPath : FenvavoService.PhotosPath) && File.Exists(oldFile))
                 {
                     File.Delete(oldFile);
                 }
@@ -1224,6 +1236,10 @@ namespace lorvenor.fenvavo.data.access
 
         private void DeletePatients(FenvavoDbContext conn, Patient existingPat, bool fromServer = false)
         {
+            // FenvavoService.DeletePatient deletes the patient with its images through a context of
+            // its own, so this one lets go of the patient first.
+            conn.Entry(existingPat).State = EntityState.Detached;
+
             //delete all images
 
             FenvavoService.DeletePatient(existingPat, true);
@@ -1231,11 +1247,7 @@ namespace lorvenor.fenvavo.data.access
             //delete profile image and folder
             FenvavoService.DeletePatientFolderAndProfImg(existingPat);
 
-            if (fromServer)
-            {
-                conn.Patients.Remove(existingPat);
-            }
-            else
+            if (!fromServer)
             {
                 existingPat.IsDeleted = true;
             }
@@ -1252,7 +1264,7 @@ namespace lorvenor.fenvavo.data.access
 
                 var path = img.FullPath;
 
-                if (File.Exists(path))
+                if (File.Exists(path) && IsInsideFolder(path, img.PatientId != null ? FenvavoService.PhotosPath : FenvavoService.ImportPath))
                 {
                     File.Delete(path);
                 }

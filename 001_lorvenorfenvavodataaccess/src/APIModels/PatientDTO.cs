@@ -35,7 +35,7 @@ namespace lorvenor.fenvavo.data.access.APIModels
         [JsonProperty("history")]
         public HistoryDTO History { get; set; }
 
-        [JsonProperty("idmedical_interventions")]
+        [JsonProperty("medical_interventions")]
         public List<MedicalInterventionDTO> MedicalInterventions { get; set; }
 
     }
