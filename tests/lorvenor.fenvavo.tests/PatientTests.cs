@@ -17,7 +17,7 @@ namespace lorvenor.fenvavo.tests
         /// <summary>
         /// A file as the add-file window hands it on: the picked file's full path and its bytes.
         /// </summary>
-        private static PatientFile NewFile(TestProfile profile, string title, string text)
+        internal static PatientFile NewFile(TestProfile profile, string title, string text)
         {
             string source = Path.Combine(profile.Root, title.Replace(" ", "_") + ".txt");
             File.WriteAllText(source, text);
@@ -49,6 +49,11 @@ namespace lorvenor.fenvavo.tests
             {
                 var added = profile.AddPatient("Anna", "Smith", null, new List<MedicalIntervention> { Intervention("Rhinoplasty") }, new List<PatientFile> { NewFile(profile, "Consent", "a"), NewFile(profile, "Scan", "b") });
                 profile.AddPhoto(added, "face.jpg", new DateTime(2020, 1, 1));
+                using (var db = FenvavoDbService.GetDb())
+                {
+                    // A stored file that has no ExternalID yet is still edited in place.
+                    db.Database.ExecuteSqlCommand("Update PatientFiles set ExternalID=null where FileTitle='Scan'");
+                }
                 var patient = FenvavoService.GetPatient(added.PatientId, true, true, true);
                 string oldFolder = patient.ProfileFolder;
 
@@ -66,6 +71,7 @@ namespace lorvenor.fenvavo.tests
 
                 var removedFile = edited.Files.Single(f => f.FileTitle == "Scan");
                 Assert.Equal("X-ray", removedFile.Description);
+                Assert.Equal(2, Directory.GetFiles(Path.Combine(edited.ProfileFolder, "Files")).Length);
                 string editedFolder = edited.ProfileFolder;
                 edited.FirstName = "Annie";
                 FenvavoService.UpdatePatient(edited, new List<MedicalIntervention>(), edited.Files.Where(f => f.FileTitle == "Consent").ToList(), editedFolder);

@@ -55,6 +55,8 @@ namespace lorvenor.fenvavo.tests
                 Assert.Equal("clean", cleared.Comment);
                 Assert.Empty(cleared.Tags);
                 Assert.Empty(FenvavoService.GetTags(null));
+                Assert.True(FenvavoService.IsAnyImageCommented(new[] { image.PatientImageId }));
+                Assert.False(FenvavoService.IsAnyImageTagged(new[] { image.PatientImageId }));
             }
         }
 
@@ -89,6 +91,11 @@ namespace lorvenor.fenvavo.tests
             {
                 var patient = profile.AddPatient("Anna", "Smith");
                 var existing = profile.AddPhoto(patient, "clash.jpg", new DateTime(2019, 1, 1));
+                using (var db = FenvavoDbService.GetDb())
+                {
+                    // Stored as a synced photo is: its path relative to the photos folder.
+                    db.Database.ExecuteSqlCommand("Update PatientImages set RelatedPath=@p0", patient.ProfileFolderName + "/clash.jpg");
+                }
 
                 foreach (var replaceType in new[] { FileReplaceType.NewIdOneByOne, FileReplaceType.ReplaceAll })
                 {

@@ -104,6 +104,16 @@ namespace lorvenor.fenvavo.tests
                 Assert.Equal(SyncLocalStatus.Done, last.Status);
                 Assert.NotNull(last.SyncEndDateUTC);
                 Assert.Equal(last.ID, service.GetLastSuccessSync().ID);
+
+                // An edit posts the stored file again, whose content the server has, with a new one
+                // whose content it needs: both end up synced.
+                var edited = FenvavoService.GetPatient(patient.PatientId, true, true, true);
+                FenvavoService.UpdatePatient(edited, interventions, edited.Files.Concat(new[] { PatientTests.NewFile(a.Profile, "Scan", "x-ray") }).ToList(), edited.ProfileFolder);
+                a.Sync();
+                using (var db = FenvavoDbService.GetDb())
+                {
+                    Assert.Equal(new[] { true, true }, db.PatientFiles.Where(f => f.PatientId == patient.PatientId).Select(f => f.IsSynced).ToArray());
+                }
             }
         }
 
@@ -186,7 +196,7 @@ namespace lorvenor.fenvavo.tests
         }
 
         [Fact]
-        public void PatientDeletedOnOneDeviceIsGoneFromTheOther()
+        public void RemovedFilesAndDeletedPatientAreGoneFromTheOtherDevice()
         {
             string email = NewAccount();
             Purchase(email);
@@ -194,18 +204,45 @@ namespace lorvenor.fenvavo.tests
             using (var b = new Device(email))
             {
                 a.Use();
-                var patient = a.Profile.AddPatient("Anna", "Smith");
+                // More files than one batch of ten, so their removal is sent in two batches.
+                var anna = a.Profile.AddPatient("Anna", "Smith", null, null, Enumerable.Range(1, 11).Select(i => PatientTests.NewFile(a.Profile, "Scan " + i, "x-ray " + i)).ToList());
+                var john = a.Profile.AddPatient("John", "Doe", null, null, new List<PatientFile> { PatientTests.NewFile(a.Profile, "Consent", "signed") });
                 a.Sync();
                 b.Sync();
-                string folderOnB = FenvavoService.GetPatientById(patient.PatientId).ProfileFolder;
+                string folderOnB = FenvavoService.GetPatientById(john.PatientId).ProfileFolder;
 
                 a.Use();
-                FenvavoService.DeletePatient(FenvavoService.GetPatient(patient.PatientId));
+                var edited = FenvavoService.GetPatient(anna.PatientId, true, true, true);
+                FenvavoService.UpdatePatient(edited, new List<MedicalIntervention>(), new List<PatientFile>(), edited.ProfileFolder);
+                FenvavoService.DeletePatient(FenvavoService.GetPatient(john.PatientId));
                 a.Sync();
-                b.Sync();
+                Assert.Null(FenvavoService.GetPatientById(john.PatientId));
 
-                Assert.Null(FenvavoService.GetPatientById(patient.PatientId));
+                b.Sync();
+                Assert.Null(FenvavoService.GetPatientById(john.PatientId));
                 Assert.False(Directory.Exists(folderOnB));
+                using (var db = FenvavoDbService.GetDb())
+                {
+                    Assert.Empty(db.PatientFiles);
+                }
+            }
+        }
+
+        [Fact]
+        public void PatientThatCannotBeSentStaysUnsentAndTheSyncEnds()
+        {
+            string email = NewAccount();
+            Purchase(email);
+            using (var a = new Device(email))
+            {
+                var patient = a.Profile.AddPatient("Anna", "Smith");
+                var history = FenvavoService.GetPatientHistory(patient.PatientId);
+                history.Gender = "Unknown";
+                FenvavoService.UpdatePatientHistory(history);
+
+                Assert.True(System.Threading.Tasks.Task.Run(() => a.Sync()).Wait(TimeSpan.FromMinutes(1)));
+
+                Assert.False(FenvavoService.GetPatientById(patient.PatientId).IsSynced);
             }
         }
 
