@@ -382,9 +382,9 @@ namespace lorvenor.fenvavo.data.access
 
         /// <summary>
         /// Every incoming file is written to disk again under a new GUID name, even when it already
-        /// has a row, and the copy it had is deleted. Files of the patient whose id is not in the incoming list are treated as
-        /// removed: synced ones are soft-deleted so the removal can sync, unsynced ones lose their
-        /// row, and in both cases the disk copy is deleted.
+        /// has a row, and the copy it had is deleted. Files of the patient whose id is not in the
+        /// incoming list are treated as removed: synced ones are soft-deleted so the removal can
+        /// sync, unsynced ones lose their row, and in both cases the disk copy is deleted.
         /// </summary>
         private static void RemapPatientFiles(Patient entity, List<PatientFile> patientFiles, FenvavoDbContext db)
         {
