@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using lorvenor.fenvavo.data.access;
 using lorvenor.fenvavo.data.access.APIModels;
 using lorvenor.fenvavo.ui.Views;
@@ -229,7 +230,7 @@ namespace lorvenor.fenvavo.tests
         }
 
         [Fact]
-        public void PatientThatCannotBeSentStaysUnsentAndTheSyncEnds()
+        public async Task PatientThatCannotBeSentStaysUnsentAndTheSyncEnds()
         {
             string email = NewAccount();
             Purchase(email);
@@ -240,7 +241,8 @@ namespace lorvenor.fenvavo.tests
                 history.Gender = "Unknown";
                 FenvavoService.UpdatePatientHistory(history);
 
-                Assert.True(System.Threading.Tasks.Task.Run(() => a.Sync()).Wait(TimeSpan.FromMinutes(1)));
+                var sync = Task.Run(() => a.Sync());
+                Assert.Same(sync, await Task.WhenAny(sync, Task.Delay(TimeSpan.FromMinutes(1))));
 
                 Assert.False(FenvavoService.GetPatientById(patient.PatientId).IsSynced);
             }
