@@ -34,7 +34,7 @@ namespace lorvenor.fenvavo.data.access
         /// </summary>
         public static string GetPatientFilesPath(string profileFolder)
         {
-            string path = Path.Combine(profileFolder, "Files");
+            string path = Path.Combine(profileFolder, FileHelper.FileFolderName);
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -51,7 +51,7 @@ namespace lorvenor.fenvavo.data.access
         public static string GetPatientFileRelativePath(string fullPath, string profileFolderName)
         {
             string filename = Path.GetFileName(fullPath);
-            return Path.Combine(profileFolderName, "Files", filename);
+            return Path.Combine(profileFolderName, FileHelper.FileFolderName, filename);
         }
 
         public static Patient GetPatientByImagePath(string path)
@@ -124,7 +124,7 @@ namespace lorvenor.fenvavo.data.access
                     query = query.Where(patient => patient.Images.Any(image => image.ImageDate <= endDate));
                 }
 
-                return new ObservableCollection<Patient>((query).ToList());
+                return new ObservableCollection<Patient>(query.ToList());
             }
         }
 
@@ -135,7 +135,7 @@ namespace lorvenor.fenvavo.data.access
             return string.Format(@"{0}\{1}.profimg", FenvavoDbService.DataFolderPath, patientId);
         }
 
-        private static void DeleteProfileProfileImage(string patientId)
+        private static void DeleteProfileImage(string patientId)
         {
             string path = GetProfileImagePath(patientId);
             if (File.Exists(path))
@@ -148,14 +148,14 @@ namespace lorvenor.fenvavo.data.access
         /// The profile folder is removed with all its contents, including photos and attached
         /// files.
         /// </summary>
-        public static void DeletePatientFolderAndProfImg(Patient p)
+        public static void DeletePatientFolderAndProfImg(Patient patient)
         {
-            if (System.IO.Directory.Exists(p.ProfileFolder))
+            if (System.IO.Directory.Exists(patient.ProfileFolder))
             {
-                System.IO.Directory.Delete(p.ProfileFolder, true);
+                System.IO.Directory.Delete(patient.ProfileFolder, true);
             }
 
-            DeleteProfileProfileImage(p.PatientId);
+            DeleteProfileImage(patient.PatientId);
         }
 
         public static string GetProfileFolderName(string firstName, string lastName, string extension, bool create = false)
@@ -206,9 +206,7 @@ namespace lorvenor.fenvavo.data.access
 
         public static string GetFilePath(string fileRelativePath)
         {
-            string path = Path.Combine(UserBasePath, PhotosPath, fileRelativePath);
-
-            return path;
+            return Path.Combine(UserBasePath, PhotosPath, fileRelativePath);
         }
 
         public static Patient GetPatient(string patientId, bool includeHistory = false, bool includeMedicalInterventions = false, bool includeFiles = false)
@@ -285,12 +283,12 @@ namespace lorvenor.fenvavo.data.access
 
 
                 string oldprofileFolderName = new DirectoryInfo(oldProfileDirectory).Name;
-                var fFirstNameIndex = oldprofileFolderName.LastIndexOf(" ");
+                var lastSpaceIndex = oldprofileFolderName.LastIndexOf(" ");
                 // Folder names have the form "First Last (date)", so the date is the text between
                 // the last " (" and the closing ")". For "A B (01_02_2020)" (length 16) the last
                 // space is at 3, so this takes 10 characters from index 5 and gives "01_02_2020".
                 // A date part that contains a space would be cut at the wrong place.
-                var dateFormatted = oldprofileFolderName.Substring(fFirstNameIndex + 2, oldprofileFolderName.Length - 3 - fFirstNameIndex);
+                var dateFormatted = oldprofileFolderName.Substring(lastSpaceIndex + 2, oldprofileFolderName.Length - 3 - lastSpaceIndex);
 
                 // The third argument carries the date string taken from the old folder, so a
                 // rename keeps the original date suffix and changes only the name part.
@@ -429,12 +427,12 @@ namespace lorvenor.fenvavo.data.access
                 }
 
                 string extension = Path.GetExtension(file.FullPath);
-                string guid = Guid.NewGuid().ToString("N") + extension;
-                string filepath = GetUniqueFilePath(Path.Combine(pathToSave, guid));
+                string uniqueName = Guid.NewGuid().ToString("N") + extension;
+                string filepath = GetUniqueFilePath(Path.Combine(pathToSave, uniqueName));
                 string previousCopy = fileInDb.UniqName;
 
                 fileInDb.Path = GetPatientFileRelativePath(filepath, entity.ProfileFolderName);
-                fileInDb.UniqName = guid;
+                fileInDb.UniqName = uniqueName;
                 File.WriteAllBytes(filepath, file.Contents);
 
                 if (previousCopy != null)
@@ -653,9 +651,7 @@ namespace lorvenor.fenvavo.data.access
 
                 // The template is passed through string.Format, so any literal brace added to the
                 // SQL would have to be doubled.
-                var sqlqueryResult = db.PatientImages.SqlQuery(string.Format(querytemplate, tagsQueryCondition, querySort), parameters.ToArray()).ToList();
-
-                return sqlqueryResult;
+                return db.PatientImages.SqlQuery(string.Format(querytemplate, tagsQueryCondition, querySort), parameters.ToArray()).ToList();
             }
         }
 
@@ -736,8 +732,8 @@ namespace lorvenor.fenvavo.data.access
         {
             using (var db = FenvavoDbService.GetDb())
             {
-                var user = db.MedicalInterventions.Find(MedicalInterventionId);
-                db.Entry(user).State = EntityState.Deleted;
+                var intervention = db.MedicalInterventions.Find(MedicalInterventionId);
+                db.Entry(intervention).State = EntityState.Deleted;
                 db.SaveChanges();
             }
         }
@@ -787,8 +783,8 @@ namespace lorvenor.fenvavo.data.access
         {
             using (var db = FenvavoDbService.GetDb())
             {
-                var sd = db.Set<DoctorInfo>().ToList();
-                db.Set<DoctorInfo>().RemoveRange(sd);
+                var doctorInfos = db.Set<DoctorInfo>().ToList();
+                db.Set<DoctorInfo>().RemoveRange(doctorInfos);
                 db.SaveChanges();
             }
         }
@@ -886,16 +882,16 @@ namespace lorvenor.fenvavo.data.access
         {
             try
             {
-                Regex r = new Regex(":");
+                Regex pattern = new Regex(":");
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 using (Image img = Image.FromStream(fs, false, false))
                 {
                     // Any failure, including a missing property, an unreadable file or an
                     // unparseable value, ends in the catch and returns null.
-                    System.Drawing.Imaging.PropertyItem propItem = img.GetPropertyItem(36867);
+                    System.Drawing.Imaging.PropertyItem propItem = img.GetPropertyItem(FileService.DateTakenPropertyItemId);
                     // Only the first two colons become dashes, so a value like "2020:05:17
                     // 10:30:00" parses as "2020-05-17 10:30:00" while the time keeps its colons.
-                    return DateTime.Parse(r.Replace(Encoding.UTF8.GetString(propItem.Value), "-", 2));
+                    return DateTime.Parse(pattern.Replace(Encoding.UTF8.GetString(propItem.Value), "-", 2));
                 }
             }
             catch
@@ -1081,7 +1077,7 @@ namespace lorvenor.fenvavo.data.access
         {
             // Only these four extensions pass, compared case-insensitively, so ".JPG" is accepted
             // and ".jpeg" or ".tif" are not.
-            if (!(new string[] { ".bmp", ".jpg", ".png", ".gif" }).Contains(Path.GetExtension(item.ToLower())))
+            if (!new string[] { ".bmp", ".jpg", ".png", ".gif" }.Contains(Path.GetExtension(item.ToLower())))
             {
                 return false;
             }
@@ -1093,9 +1089,9 @@ namespace lorvenor.fenvavo.data.access
         {
             using (var db = FenvavoDbService.GetDb())
             {
-                PatientImage folder = GetPatientImagesQueryById(db, true, imageId).SingleOrDefault();
-                SetPatientImageTagsAndCommentImpl(folder, tags, comment, db, clearExisting);
-                folder.IsSynced = false;
+                PatientImage image = GetPatientImagesQueryById(db, true, imageId).SingleOrDefault();
+                SetPatientImageTagsAndCommentImpl(image, tags, comment, db, clearExisting);
+                image.IsSynced = false;
                 db.SaveChanges();
             }
         }
@@ -1121,12 +1117,11 @@ namespace lorvenor.fenvavo.data.access
                 existTags.AddRange(tags);
                 tags = existTags;
 
-                var existcomment = image.Comment;
-                comment = string.Format("{0} {1}", existcomment, comment);
+                comment = string.Format("{0} {1}", image.Comment, comment);
             }
 
             image.Tags.Clear();
-            var imageTags = db.Set<Tag>();
+            var storedTags = db.Set<Tag>();
 
             // Blank tags are dropped and the rest trimmed before Distinct, so " a" and "a" count
             // once. Distinct is case-sensitive, so "A" and "a" stay separate.
@@ -1134,15 +1129,15 @@ namespace lorvenor.fenvavo.data.access
             {
                 // An existing Tag row with the exact name is reused; otherwise a new Tag is
                 // inserted on save. Tag names are therefore shared across all images.
-                var tagInImage = imageTags.SingleOrDefault(tag => tag.Name == newTag);
+                var storedTag = storedTags.SingleOrDefault(tag => tag.Name == newTag);
 
-                if (tagInImage == null)
+                if (storedTag == null)
                 {
                     image.Tags.Add(new Tag() { Name = newTag });
                 }
                 else
                 {
-                    image.Tags.Add(tagInImage);
+                    image.Tags.Add(storedTag);
                 }
             }
 
@@ -1485,8 +1480,8 @@ namespace lorvenor.fenvavo.data.access
                 FileService.RotateImage(thumbnailPath, System.Drawing.RotateFlipType.Rotate90FlipNone);
             }
 
-            var x = GetUniqueFilePath(imagePath);
-            var y = GetUniqueFilePath(thumbnailPath);
+            var uniqueImagePath = GetUniqueFilePath(imagePath);
+            var uniqueThumbnailPath = GetUniqueFilePath(thumbnailPath);
 
             return null;
         }

@@ -19,7 +19,7 @@ namespace lorvenor.fenvavo.data.access
         /// <summary>
         /// EXIF DateTimeOriginal tag id, used both for reading and for writing.
         /// </summary>
-        private const int DateTakenPropertyItemId = 0x9003;
+        internal const int DateTakenPropertyItemId = 0x9003;
 
         /// <summary>
         /// Returns null when the image has no DateTimeOriginal tag; a malformed value makes
@@ -31,9 +31,9 @@ namespace lorvenor.fenvavo.data.access
             Regex pattern = new Regex(":");
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                using (Image myImage = Image.FromStream(fs, false, false))
+                using (Image image = Image.FromStream(fs, false, false))
                 {
-                    var propItem = myImage.PropertyItems.SingleOrDefault(item => item.Id == DateTakenPropertyItemId);
+                    var propItem = image.PropertyItems.SingleOrDefault(item => item.Id == DateTakenPropertyItemId);
                     if (propItem == null)
                     {
                         return null;
@@ -55,14 +55,13 @@ namespace lorvenor.fenvavo.data.access
             using (Bitmap image = new Bitmap(path))
             {
                 PropertyItem[] propItems = image.PropertyItems;
-                Encoding utf8 = Encoding.UTF8;
                 // PropertyItem has no public constructor, so an instance is created without running
                 // one and then filled in.
                 PropertyItem dateTakenPropertyItem = (PropertyItem)FormatterServices.GetUninitializedObject(typeof(PropertyItem));
                 dateTakenPropertyItem.Id = DateTakenPropertyItemId;
                 // EXIF dates use the form yyyy:MM:dd HH:mm:ss, and ASCII values must end with a null
                 // byte, so 20 bytes in all.
-                var byteData = utf8.GetBytes(dateTaken.ToString("yyyy:MM:dd HH:mm:ss") + "\0"); //null terminate
+                var byteData = Encoding.UTF8.GetBytes(dateTaken.ToString("yyyy:MM:dd HH:mm:ss") + "\0"); //null terminate
                 dateTakenPropertyItem.Value = byteData;
                 dateTakenPropertyItem.Len = byteData.Length;
                 // Type 2 is the EXIF ASCII type.
@@ -95,8 +94,7 @@ namespace lorvenor.fenvavo.data.access
         {
             if (month == null)
                 return null;
-            int currentMonth = month.Value;
-            return System.Globalization.DateTimeFormatInfo.CurrentInfo.GetMonthName(currentMonth).ToUpper();
+            return System.Globalization.DateTimeFormatInfo.CurrentInfo.GetMonthName(month.Value).ToUpper();
         }
 
         #endregion
@@ -113,18 +111,18 @@ namespace lorvenor.fenvavo.data.access
             Bitmap bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(imagePath)));
             try
             {
-                EXIFextractor eXIFextractor = new EXIFextractor(ref bitmap, "n");
+                EXIFextractor exifExtractor = new EXIFextractor(ref bitmap, "n");
 
-                if (eXIFextractor["Orientation"] != null)
+                if (exifExtractor["Orientation"] != null)
                 {
-                    RotateFlipType rotateFlipType = OrientationToFlipType(eXIFextractor["Orientation"].ToString());
+                    RotateFlipType rotateFlipType = OrientationToFlipType(exifExtractor["Orientation"].ToString());
 
                     if (rotateFlipType != RotateFlipType.RotateNoneFlipNone)
                     {
                         bitmap.RotateFlip(rotateFlipType);
                         // Resets the orientation tag (0x112) to 1 so viewers do not rotate the
                         // already rotated image again.
-                        eXIFextractor.setTag(0x112, "1");
+                        exifExtractor.setTag(0x112, "1");
                         bitmap.Save(imagePath);
                     }
                 }
@@ -423,9 +421,9 @@ namespace lorvenor.fenvavo.data.access
         {
             var directory = System.IO.Path.GetDirectoryName(path);
             var fileName = System.IO.Path.GetFileNameWithoutExtension(path);
-            var tPath = String.Format("{0}\\{1}.timg", directory, fileName);
+            var thumbnailPath = String.Format("{0}\\{1}.timg", directory, fileName);
             System.IO.File.Delete(path);
-            System.IO.File.Delete(tPath);
+            System.IO.File.Delete(thumbnailPath);
         } 
 
         #endregion
