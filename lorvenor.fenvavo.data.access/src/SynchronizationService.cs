@@ -160,11 +160,10 @@ namespace lorvenor.fenvavo.data.access
 
         private bool CheckDateTime(Dictionary<string,string> headers)
         {
-            var url = APIConstants.DateTimeCheckURl;
             DateTime today = DateTime.Now;
             today = today.ToUniversalTime();
             string body = JsonConvert.SerializeObject(new { CurrentDateTime = today.ToString(APPConstants.DATE_FORMAT) }, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            var response = _apiProvider.Post<BaseResponse<CheckDateTimeResponse>>(url, body, headers);
+            var response = _apiProvider.Post<BaseResponse<CheckDateTimeResponse>>(APIConstants.DateTimeCheckURl, body, headers);
             if (response == null || response.Data == null)
             {
                 DataSynced?.Invoke(this, new SyncMessage { Messge = response?.Message });
@@ -176,8 +175,8 @@ namespace lorvenor.fenvavo.data.access
 
                 if (response.Data != null && !response.Data.IsCorrect)
                 {
-                    DateTime d = Convert.ToDateTime(response.Data.CurrentTime);
-                    DataSynced?.Invoke(this, new SyncMessage { Messge = "fix_datetime",  Numbers = $"{d.ToLocalTime()}" });
+                    DateTime serverTime = Convert.ToDateTime(response.Data.CurrentTime);
+                    DataSynced?.Invoke(this, new SyncMessage { Messge = "fix_datetime",  Numbers = $"{serverTime.ToLocalTime()}" });
                     return false;
                 }
                 return response.Data.IsCorrect;
@@ -221,15 +220,13 @@ namespace lorvenor.fenvavo.data.access
                         log.TypeDescription = $"Sending {patinetscount} patients";
                         SaveLog(log, conn);
 
-                        List<PatientDTO> list = new List<PatientDTO>();
-
-                        list = patients.Select(p => GetPatientDTO(conn, p)).ToList();
+                        var patientDTOs = patients.Select(p => GetPatientDTO(conn, p)).ToList();
 
                         string requestBody = JsonConvert.SerializeObject(new SyncRequest(GetDeviceID(conn), GetLastSyncDate(conn))
                         {
                             Data = new SyncDataDTO
                             {
-                                Patients = list.ToArray()
+                                Patients = patientDTOs.ToArray()
                             }
                         }, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
@@ -317,7 +314,7 @@ namespace lorvenor.fenvavo.data.access
 
                         imagesDTOs.AddRange(images.Where(i => !i.IsDeleted).Select(i =>
                         {
-                            var img = new ImagesDTO
+                            return new ImagesDTO
                             {
                                 Identifier = i.ImageUniqID,
                                 PatientIdentifier = i.PatientId == null ? _systemPatient?.PatientId : i.PatientId,
@@ -330,8 +327,6 @@ namespace lorvenor.fenvavo.data.access
                                 Hash = FileMD5Hash(i.RelatedPath, i.PatientId == null, false),
                                 IsDeleted = i.IsDeleted
                             };
-
-                            return img;
                         }));
 
                         imagesDTOs.AddRange(deletedImages.Select(i => new ImagesDTO
@@ -381,8 +376,8 @@ namespace lorvenor.fenvavo.data.access
                             List<PatientImage> updatedImages = new List<PatientImage>();
                             //upload images
 
-                            var syncID1 = getSyncInfoResponse.Data.SyncID;
-                            var path = APIConstants.SyncImagePath + syncID1;
+                            var uploadSyncID = getSyncInfoResponse.Data.SyncID;
+                            var path = APIConstants.SyncImagePath + uploadSyncID;
                             var requiredPatientImages = getSyncInfoResponse.Data.RequiredImages.Count();
 
                             for (int j = 0; j < requiredPatientImages; j++)
@@ -396,14 +391,14 @@ namespace lorvenor.fenvavo.data.access
                                 var imageBytes = GetByteArray(img.RelatedPath, img.PatientId == null, false);
                                 _apiProvider.Upload<BaseResponse<UploadFileResponse>>(path, headers, imageBytes, item.ToString(), img.FileName);
 
-                                img.SyncID = syncID1;
+                                img.SyncID = uploadSyncID;
 
                                 img.Message = $"{getSyncInfoResponse.Code} {getSyncInfoResponse.Message}";
                                 conn.SaveChanges();
                                 updatedImages.Add(img);
                             }
 
-                            var commitTrns = CommitTran(syncID1, headers);
+                            var commitTrns = CommitTran(uploadSyncID, headers);
 
                             if (commitTrns != null && commitTrns.Success)
                             {
@@ -486,11 +481,9 @@ namespace lorvenor.fenvavo.data.access
 
 
                             //each image post with full data and content
-                            var filesPath = new List<FileDTO>();
-
                             var filestoDelete = files.Where(i => i.IsDeleted);
 
-                            filesPath = files.Where(f => !f.IsDeleted).Select(f => new FileDTO
+                            var fileDTOs = files.Where(f => !f.IsDeleted).Select(f => new FileDTO
                             {
                                 Identifier = f.ExternalID.ToString(),
                                 FileName = f.OriginalFileName,
@@ -507,7 +500,7 @@ namespace lorvenor.fenvavo.data.access
                             }).ToList();
 
 
-                            filesPath.AddRange(filestoDelete.Select(f => new FileDTO
+                            fileDTOs.AddRange(filestoDelete.Select(f => new FileDTO
                             {
                                 Identifier = f.ExternalID.ToString(),
                                 PatientIdentifier = f.PatientId,
@@ -520,7 +513,7 @@ namespace lorvenor.fenvavo.data.access
                             {
                                 Data = new SyncDataDTO
                                 {
-                                    Files = filesPath?.ToArray()
+                                    Files = fileDTOs?.ToArray()
                                 }
                             }, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
@@ -687,7 +680,7 @@ namespace lorvenor.fenvavo.data.access
                                     if (p.IsDeleted && existingPat != null)
                                     {
                                         //delete with files
-                                        DeletePatients(conn, existingPat, true); //delete all folders and files
+                                        DeletePatient(conn, existingPat, true); //delete all folders and files
                                     }
                                     else
                                     {
@@ -737,10 +730,10 @@ namespace lorvenor.fenvavo.data.access
 
                                             if (previousFolderName != null && previousFolderName != pat.ProfileFolderName)
                                             {
-                                                var oldFolders = Path.Combine(FenvavoService.PhotosPath, previousFolderName);
+                                                var oldFolder = Path.Combine(FenvavoService.PhotosPath, previousFolderName);
 
-                                                if (Directory.Exists(oldFolders))
-                                                    Directory.Move(oldFolders, patientFolder);
+                                                if (Directory.Exists(oldFolder))
+                                                    Directory.Move(oldFolder, patientFolder);
                                             }
 
                                             if (!Directory.Exists(patientFolder))
@@ -821,7 +814,7 @@ namespace lorvenor.fenvavo.data.access
                                     }
                                     else
                                     {
-                                        #region Another version
+                                        #region Update or add the image
 
                                         var existingImage = conn.PatientImages.FirstOrDefault(img => img.ImageUniqID == image.Identifier);
 
@@ -1067,7 +1060,7 @@ namespace lorvenor.fenvavo.data.access
 
                                 if (existingPat != null)
                                 {
-                                    DeletePatients(db, existingPat, true);
+                                    DeletePatient(db, existingPat, true);
                                 }
                             }
 
@@ -1075,17 +1068,17 @@ namespace lorvenor.fenvavo.data.access
                         //images
                         if (response.Data.Images != null)
                         {
-                            foreach (var i in response.Data.Images.Where(p => p.IsDeleted))
+                            foreach (var image in response.Data.Images.Where(i => i.IsDeleted))
                             {
-                                DeleteImage(db, i.Identifier);
+                                DeleteImage(db, image.Identifier);
                             }
                         }
                         //files
                         if (response.Data.Files != null)
                         {
-                            foreach (var i in response.Data.Files.Where(f => f.IsDeleted))
+                            foreach (var file in response.Data.Files.Where(f => f.IsDeleted))
                             {
-                                DeleteFile(db, i.Identifier);
+                                DeleteFile(db, file.Identifier);
                             }
                         }
                     }
@@ -1116,7 +1109,7 @@ namespace lorvenor.fenvavo.data.access
         }
 
         #region Image Download
-        private string DownloadImage(FenvavoDbContext conn, Dictionary<string,string> headers,   PatientImage newimage, string oldRelPath = null, bool isImport = false)
+        private string DownloadImage(FenvavoDbContext conn, Dictionary<string,string> headers,   PatientImage image, string oldRelPath = null, bool isImport = false)
         {
             if (oldRelPath != null)
             {
@@ -1128,15 +1121,15 @@ namespace lorvenor.fenvavo.data.access
                 }
             }
 
-            var baseFolder = newimage.PatientId != null ? FenvavoService.PhotosPath : FenvavoService.ImportPath;
-            var newFile = newimage.PatientId != null ? Path.Combine(FenvavoService.PhotosPath, newimage.RelatedPath ?? "") : Path.Combine(FenvavoService.ImportPath, newimage.FileName ?? "");
+            var baseFolder = image.PatientId != null ? FenvavoService.PhotosPath : FenvavoService.ImportPath;
+            var newFile = image.PatientId != null ? Path.Combine(FenvavoService.PhotosPath, image.RelatedPath ?? "") : Path.Combine(FenvavoService.ImportPath, image.FileName ?? "");
 
             if (!IsInsideFolder(newFile, baseFolder))
             {
-                throw new IOException("Invalid image path: " + newimage.FileName);
+                throw new IOException("Invalid image path: " + image.FileName);
             }
 
-            var path = APIConstants.GetImageURl + newimage.ImageUniqID.ToString();
+            var path = APIConstants.GetImageURl + image.ImageUniqID.ToString();
 
             var imageDTO = _apiProvider.Get(path, headers);
 
@@ -1148,7 +1141,7 @@ namespace lorvenor.fenvavo.data.access
             Console.WriteLine(newFile);
             SaveFile(newFile, null, imageDTO);
 
-             newimage.IsDownloaded = true;
+             image.IsDownloaded = true;
 
             conn.SaveChanges();
 
@@ -1211,7 +1204,7 @@ namespace lorvenor.fenvavo.data.access
             }
 
 
-            var pat = new PatientDTO
+            return new PatientDTO
             {
                 Identifier = p.PatientId,
                 FirstName = p.FirstName,
@@ -1227,14 +1220,13 @@ namespace lorvenor.fenvavo.data.access
                 MedicalInterventions = interventions,
                 IsSystem = p.IsSystem
             };
-            return pat;
         }
 
 
         #endregion
 
 
-        private void DeletePatients(FenvavoDbContext conn, Patient existingPat, bool fromServer = false)
+        private void DeletePatient(FenvavoDbContext conn, Patient existingPat, bool fromServer = false)
         {
             // FenvavoService.DeletePatient deletes the patient with its images through a context of
             // its own, so this one lets go of the patient first.
@@ -1406,8 +1398,7 @@ namespace lorvenor.fenvavo.data.access
         }
         private byte[] GetByteArray(string filename, bool isImport, bool isFile)
         {
-            string filePath = GetCurrentPathForFile(filename, isImport, isFile);
-            return File.ReadAllBytes(filePath);
+            return File.ReadAllBytes(GetCurrentPathForFile(filename, isImport, isFile));
         }
 
         private string GetCurrentPathForFile(string filename, bool isImport, bool isFile)
