@@ -42,7 +42,6 @@ namespace lorvenor.fenvavo.ui
                                          .Select(c => c.Content)
                                          .OfType<string>().ToList();
 
-                    var texts = textRange.Start.Paragraph.Inlines.OfType<Run>().Select(c => c.Text).ToList();
                     return tags.Where(tag => !String.IsNullOrWhiteSpace(tag)).ToList();
                 }
                 else
@@ -325,8 +324,8 @@ namespace lorvenor.fenvavo.ui
             // Loaded runs each time the control is attached, so the handlers are removed first
             // and each stays subscribed once.
             // Inserts on a single left-button release, not a double click.
-            AssistListBox.MouseLeftButtonUp -= AssistListBox_MouseDoubleClick;
-            AssistListBox.MouseLeftButtonUp += AssistListBox_MouseDoubleClick;
+            AssistListBox.MouseLeftButtonUp -= AssistListBox_MouseLeftButtonUp;
+            AssistListBox.MouseLeftButtonUp += AssistListBox_MouseLeftButtonUp;
             AssistListBox.PreviewKeyDown -= AssistListBox_PreviewKeyDown;
             AssistListBox.PreviewKeyDown += AssistListBox_PreviewKeyDown;
             AssistPopup.Child = AssistListBox;
@@ -342,8 +341,8 @@ namespace lorvenor.fenvavo.ui
             AllSourceListBox.MaxHeight = 100;
             AllSourceListBox.Margin = new Thickness(0);
             AllSourceListBox.MinWidth = 100;
-            AllSourceListBox.MouseLeftButtonUp -= AllSource_MouseDoubleClick;
-            AllSourceListBox.MouseLeftButtonUp += AllSource_MouseDoubleClick;
+            AllSourceListBox.MouseLeftButtonUp -= AllSourceListBox_MouseLeftButtonUp;
+            AllSourceListBox.MouseLeftButtonUp += AllSourceListBox_MouseLeftButtonUp;
             AllSourceListBox.PreviewKeyDown -= AllSourceListBox_PreviewKeyDown;
             AllSourceListBox.PreviewKeyDown += AllSourceListBox_PreviewKeyDown;
             AllSourcePopup.Child = AllSourceListBox;
@@ -373,7 +372,7 @@ namespace lorvenor.fenvavo.ui
             }
         }
 
-        private void AssistListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void AssistListBox_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             //custom:
             InsertAssistWord();
@@ -384,7 +383,7 @@ namespace lorvenor.fenvavo.ui
             if (e.Key == Key.Enter || e.Key == Key.Tab || e.Key == Key.Space)
             {
                 //custom:
-                AllSource_MouseDoubleClick(sender, null);
+                AllSourceListBox_MouseLeftButtonUp(sender, null);
                 e.Handled = true;
             }
             else if (e.Key == Key.Back)
@@ -395,7 +394,7 @@ namespace lorvenor.fenvavo.ui
             }
         }
 
-        private void AllSource_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void AllSourceListBox_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (AllSourceListBox.SelectedIndex != -1)
             {
@@ -419,7 +418,7 @@ namespace lorvenor.fenvavo.ui
 
         private bool InsertAssistWord()
         {
-            bool bRet = false;
+            bool inserted = false;
 
             if (AssistListBox.SelectedIndex != -1)
             {
@@ -431,13 +430,13 @@ namespace lorvenor.fenvavo.ui
                 if (AutoAddWhiteSpaceAfterTriggered) text = text + ";";
                 InsertText(text);
                 HandleTokenTextChanged();
-                bRet = true;
+                inserted = true;
             }
 
             HidePopups();
             sbLastWords.Clear();
             IsAssistKeyPressed = false;
-            return bRet;
+            return inserted;
         }
 
         private void ShowAutocompletePopup()

@@ -91,8 +91,7 @@ namespace lorvenor.fenvavo.ui
 
         public static List<ImageInfo> GetImportedImages(bool sortAscending)
         {
-            var imageInfoList = MapPatientImages(FenvavoService.GetImportedImages(sortAscending));
-            return imageInfoList;
+            return MapPatientImages(FenvavoService.GetImportedImages(sortAscending));
         }
 
         public static void ShowError(string caption, string message)
@@ -126,14 +125,14 @@ namespace lorvenor.fenvavo.ui
 
         public static void SaveProfilePicture(Image source, string fileName)
         {
-            var image = new PngBitmapEncoder();
-            image.Frames.Add(BitmapFrame.Create((BitmapSource)source.Source));
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create((BitmapSource)source.Source));
 
             using (var fileStream = File.Create(fileName))
             {
                 // The PNG is written from the image's current source, at its own pixel size, not
                 // at the size the control shows on screen.
-                image.Save(fileStream);
+                encoder.Save(fileStream);
                 fileStream.Close();
             }
         }
@@ -227,17 +226,17 @@ namespace lorvenor.fenvavo.ui
                             }).ToList();
             else
                 imageList =
-                    GetPatientImages(sortAscending: sortAscending.Value, patientId: currentPatientId).ToList();
+                    GetPatientImages(sortAscending: sortAscending.Value, patientId: currentPatientId);
 
             ViewOrCompareImagesImpl(owner, selectedImages, imageList);
         }
         
-        public static void ViewImage(DependencyObject owner, string imagePath, IEnumerable<ImagesByDate> imageList)
+        public static void ViewImage(DependencyObject owner, string imagePath, IEnumerable<ImagesByDate> imagesSource)
         {
             if (string.IsNullOrWhiteSpace(imagePath))
                 return;
 
-            var imageInfo = imageList.SelectMany(img => img.ImageList)
+            var imageList = imagesSource.SelectMany(img => img.ImageList)
                     .Select((image, order) =>
                             new ImageInfo
                             {
@@ -250,7 +249,7 @@ namespace lorvenor.fenvavo.ui
                                 Order = order
                             }).ToList();
 
-            ViewOrCompareImagesImpl(owner, new string[] { imagePath }, imageInfo);
+            ViewOrCompareImagesImpl(owner, new string[] { imagePath }, imageList);
         }
 
         public static void ViewOrCompareImagesImpl(DependencyObject owner, IEnumerable<string> selectedImages, List<ImageInfo> imageList)
@@ -305,13 +304,12 @@ namespace lorvenor.fenvavo.ui
 
         internal static ObservableCollection<ArangeBy> GetArrangeLookup()
         {
-            var arangeByLookup = new ObservableCollection<ArangeBy>(new List<ArangeBy>
+            return new ObservableCollection<ArangeBy>(new List<ArangeBy>
             {
                 new ArangeBy {Id = ArrangeType.Year, Name = Resources.ComboBoxYear},
                 new ArangeBy {Id = ArrangeType.Month, Name = Resources.ComboBoxMonth},
                 new ArangeBy {Id = ArrangeType.Day, Name = Resources.ComboBoxDay},
             });
-            return arangeByLookup;
         }
 
         public static void Filter(string comment, IEnumerable<string> tags, DateTime? startDate, DateTime? endDate, bool sortAscending, ArrangeType arrangeType,
@@ -545,13 +543,13 @@ namespace lorvenor.fenvavo.ui
         #region Internal
 
         internal static void DeleteImages(
-            List<int> selectedImages,
+            List<int> selectedImageIds,
             ObservableCollection<ImagesByDate> imagesSource,
             Dispatcher dispatcher,
              LoadingWindow loading,
             Window owner)
         {
-            if (selectedImages == null)
+            if (selectedImageIds == null)
                 return;
 
             var result = UIHelper.ShowMessage(Resources.Delete, Resources.DeleteQuestion);
@@ -567,9 +565,9 @@ namespace lorvenor.fenvavo.ui
             deleteWorker.DoWork +=
                 (ws, we) =>
                 {
-                    if (selectedImages.Count > 0)
+                    if (selectedImageIds.Count > 0)
                     {
-                        foreach (var imageId in selectedImages)
+                        foreach (var imageId in selectedImageIds)
                         {
                             FenvavoService.DeletePatientImage(imageId);
                         }
@@ -582,7 +580,7 @@ namespace lorvenor.fenvavo.ui
                                     // After removing images, each group's count is updated to
                                     // match. Groups left empty are then dropped so no empty date
                                     // header remains.
-                                    imageByDate.ImageList.RemoveAll(imageParam => selectedImages.Contains(imageParam.Id));
+                                    imageByDate.ImageList.RemoveAll(imageParam => selectedImageIds.Contains(imageParam.Id));
 
                                     imageByDate.ImageCount = imageByDate.ImageList.Count;
                                 }
@@ -590,7 +588,7 @@ namespace lorvenor.fenvavo.ui
                                 imagesSource.RemoveAll(image => image.ImageList?.Any() == false);
                                 // The caller's selection list is cleared only after the visual
                                 // collections reflect the delete.
-                                selectedImages.Clear();
+                                selectedImageIds.Clear();
                             });
                     }
                 };
@@ -872,9 +870,9 @@ namespace lorvenor.fenvavo.ui
 
             FenvavoService.Rotate(selectedImagePath, left);
             
-            foreach (var image in images)
+            foreach (var imageByDate in images)
             {
-                foreach (var item in image.ImageList)
+                foreach (var item in imageByDate.ImageList)
                 {
                     if (item.Path == selectedImagePath)
                     {

@@ -11,7 +11,7 @@ namespace lorvenor.fenvavo.ui.UserControls {
         public string FolderName {
             get {
                 if (label.Text != null) {
-                    return label.Text.ToString();
+                    return label.Text;
                 }
 
                 return string.Empty;
