@@ -102,9 +102,9 @@ namespace lorvenor.fenvavo.ui.Views
 
             // Only the first added item is read, and the match on "English" must equal the item
             // text in the XAML.
-            string s = (e.AddedItems[0] as ComboBoxItem).Content as string;
+            string language = (e.AddedItems[0] as ComboBoxItem).Content as string;
             string culture = null;
-            if (s == "English")
+            if (language == "English")
             {
                 culture = "en-US";
             }

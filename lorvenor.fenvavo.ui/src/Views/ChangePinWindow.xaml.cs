@@ -25,7 +25,7 @@ namespace lorvenor.fenvavo.ui.Views
             this.Loaded += ChangePinWindow_Loaded;
             currentPassword.PasswordChanged += passwordBoxPin_PasswordChanged;
             passwordBoxPin.PasswordChanged += passwordBoxPin_PasswordChanged;
-            passwordBoxPin2.PasswordChanged += passwordBoxPin_PasswordChanged;
+            passwordBoxPinRepeat.PasswordChanged += passwordBoxPin_PasswordChanged;
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace lorvenor.fenvavo.ui.Views
 
             // Any blank field ends the click without a message.
             if ((IsResetPIN && string.IsNullOrWhiteSpace(currentPassword.Password))
-                || string.IsNullOrWhiteSpace(passwordBoxPin2.Password)
+                || string.IsNullOrWhiteSpace(passwordBoxPinRepeat.Password)
                 || string.IsNullOrWhiteSpace(passwordBoxPin.Password))
                 return;
 
@@ -63,7 +63,7 @@ namespace lorvenor.fenvavo.ui.Views
                 return;
             }
 
-            if (passwordBoxPin.Password != passwordBoxPin2.Password)
+            if (passwordBoxPin.Password != passwordBoxPinRepeat.Password)
             {
                 GoToPinVerificationWarning();
                 return;
@@ -75,9 +75,9 @@ namespace lorvenor.fenvavo.ui.Views
                 return;
             }
 
-            var d = FenvavoService.GetDoctorInfo();
-            d.Pin = StringCipher.Encrypt(passwordBoxPin.Password, "PIN_CIPHER_PASSPHRASE");
-            FenvavoService.SetPin(d);
+            var doctorInfo = FenvavoService.GetDoctorInfo();
+            doctorInfo.Pin = StringCipher.Encrypt(passwordBoxPin.Password, "PIN_CIPHER_PASSPHRASE");
+            FenvavoService.SetPin(doctorInfo);
 
             DialogResult = true;
             this.Close();

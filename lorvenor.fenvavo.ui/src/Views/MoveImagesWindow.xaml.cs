@@ -77,12 +77,12 @@ namespace lorvenor.fenvavo.ui.Views
             // The current patient is left out, so images cannot be moved to the patient they
             // already belong to. Each entry reads as first name, last name and birth date in
             // brackets.
-            PatientsSource = data.access.FenvavoService.GetPatients().Select(c => new Models.PatientsCombo
+            PatientsSource = data.access.FenvavoService.GetPatients().Select(patient => new Models.PatientsCombo
             {
-                Id = c.PatientId,
-                NameAndBirthday = string.Format("{0} {1} ({2})", c.FirstName, c.LastName, data.access.FileService.GetDateStringStd(c.BirthDate)),
-                Name = string.Format("{0} {1}", c.FirstName, c.LastName),
-                Birthday = c.BirthDate
+                Id = patient.PatientId,
+                NameAndBirthday = string.Format("{0} {1} ({2})", patient.FirstName, patient.LastName, data.access.FileService.GetDateStringStd(patient.BirthDate)),
+                Name = string.Format("{0} {1}", patient.FirstName, patient.LastName),
+                Birthday = patient.BirthDate
             }).Where(w => w.Id != CurrentPatientId).ToList();
             // PatientsSource raises no change notification. Clearing DataContext and setting it
             // again forces the ItemsSource binding to read the new list.

@@ -14,7 +14,7 @@ namespace lorvenor.fenvavo.ui.Views
             set
             {
                 labelProgress.Content = value.Text;
-                mainProgressBar.Maximum = (double) value.Count;
+                mainProgressBar.Maximum = value.Count;
                 // The bar clamps Value to Maximum, so Current above Count shows full.
                 mainProgressBar.Value = value.Current;
             }

@@ -101,8 +101,8 @@ namespace lorvenor.fenvavo.ui.Views
 
         public static void CopyFolder(string sourceFolder, string destFolder)
         {
-            var sourceDir = new DirectoryInfo(sourceFolder).Name;
-            destFolder = System.IO.Path.Combine(destFolder, sourceDir);
+            var sourceDirName = new DirectoryInfo(sourceFolder).Name;
+            destFolder = System.IO.Path.Combine(destFolder, sourceDirName);
             if (!Directory.Exists(destFolder))
                 Directory.CreateDirectory(destFolder);
             string[] files = Directory.GetFiles(sourceFolder);
@@ -281,7 +281,7 @@ namespace lorvenor.fenvavo.ui.Views
             {
                 // A missing end time means the sync is still running or was interrupted. Success
                 // is consulted only once the sync has ended.
-                var isSuccess = status.SyncEndDateUTC == null ? 
+                var statusText = status.SyncEndDateUTC == null ? 
                     lorvenor.fenvavo.ui.Properties.Resources.not_completed 
                     : status.Success ? 
                         lorvenor.fenvavo.ui.Properties.Resources.completed_successfully 
@@ -289,8 +289,7 @@ namespace lorvenor.fenvavo.ui.Views
                 // "f" is the long date with short time in the current culture. An open sync shows
                 // "..." as its end.
                 var updatedAt = status.SyncStartDateUTC.ToLocalTime().ToString("f") + " - " + (status.SyncEndDateUTC?.ToLocalTime().ToString("f") ?? "...");
-                var isSuccessString = isSuccess; 
-                textSyncStatus.Text = isSuccessString + " - " + updatedAt + " \n " + status.Message;
+                textSyncStatus.Text = statusText + " - " + updatedAt + " \n " + status.Message;
             }
         }
     }

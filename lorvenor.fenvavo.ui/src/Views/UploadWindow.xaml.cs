@@ -33,13 +33,13 @@ namespace lorvenor.fenvavo.ui.Views
                 var textRange = new TextRange(doc.ContentStart, doc.ContentEnd);
                 if (textRange.Start.Paragraph != null)
                 {
-                    var taglist1 =
+                    var tags =
                         textRange.Start.Paragraph.Inlines.OfType<InlineUIContainer>().Select(c => c.Child).OfType<ContentPresenter>()
                         .Select(c => c.Content).OfType<string>().ToList();
-                    var taglist2 = textRange.Start.Paragraph.Inlines.OfType<Run>().Select(c => c.Text).ToList();
-                    taglist1.AddRange(taglist2);
+                    var typedTags = textRange.Start.Paragraph.Inlines.OfType<Run>().Select(c => c.Text).ToList();
+                    tags.AddRange(typedTags);
 
-                    return taglist1;
+                    return tags;
                 }
                 return new List<string>();
             }
